@@ -1,0 +1,5 @@
+using UnityEngine;
+
+public class FilterEnvButton : MonoBehaviour {
+	public TrackResourceManager.Environment environment;
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+public class TutorialDebug : MonoBehaviour
+{
+	void OnMouseDown ()
+	{
+		Tutorial.Finish();
+	}
+}

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class TrackObstacleType : MonoBehaviour
+{
+    public track.ObstacleManager.ObstacleType type;
+}
