@@ -84,7 +84,7 @@ public class CarRewardCtrl : MonoBehaviour
         Sprite thumbnail = eltero.MonoSingleton<AssetBundleManager>.Instance.load_car_garage_sprite(car_id, (updated_sprite) => {
 
 				if(base.gameObject.activeInHierarchy && car_id == prev_car_id) {
-					car.GetComponent<CarImagePreview>().Set(updated_sprite);
+					car.GetComponent<CarImagePreview>().Set(updated_sprite, false);
 				} else {
 					eltero.MonoSingleton<AssetBundleManager>.Instance.return_sprite(updated_sprite);
 				}

@@ -2,6 +2,7 @@ using UnityEngine;
 using System;
 using System.Collections;
 using Newtonsoft.Json;
+using eltero;
 
 public class GoopDriver : MonoBehaviour
 {

@@ -1,4 +1,5 @@
 using UnityEngine;
+using eltero;
 
 
 public class LegalInfoCtrl : MonoBehaviour  

@@ -1,4 +1,4 @@
-public class Tealium {
+public partial class Tealium {
 	public static void Tag(string event_id, string event_category_id) {
 	}
 }

@@ -5,6 +5,7 @@ using System.Linq;
 using track;
 using System.IO; 
 using eltero; 
+using Config = track.Config;
 
 public class GameManager : MonoBehaviour {
     public Camera view_camera;

@@ -1,5 +1,6 @@
 using UnityEngine;
 using System.Text.RegularExpressions;
+using eltero;
 
 public class OBROZOText : MonoBehaviour
 {

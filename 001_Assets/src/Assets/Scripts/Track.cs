@@ -15,6 +15,11 @@ public class Track
 		public float size;
 	}
 
+	public static class SurfaceMap
+	{
+		public enum Layer { WATER, OIL, MUD, GRAVEL }
+	}
+
 	#endregion
 
 	#region Enums
@@ -24,7 +29,8 @@ public class Track
 		Race,
 		OffRoad,
 		City,
-		Workshop
+		Workshop,
+		Starter = Race
 	}
 
 	#endregion

@@ -1,6 +1,7 @@
 using UnityEngine;
 using Math = System.Math;
 using System.IO;
+using eltero;
 
 public class TrackEditor : MonoBehaviour
 {

@@ -15,7 +15,8 @@ namespace eltero
 		{
 			LowerLeft, LowerCenter, LowerRight,
 			MiddleLeft, MiddleCenter, MiddleRight,
-			UpperLeft, UpperCenter, UpperRight
+			UpperLeft, UpperCenter, UpperRight,
+			UpLeft = UpperLeft, UpCenter = UpperCenter, UpRight = UpperRight, Middle = MiddleCenter
 		}
 		enum Alignment
 		{
@@ -348,6 +349,7 @@ namespace eltero
 			
 			sprites.layer = 8;
 		}
+		public SimpleGUI( Sprites sprites, Camera gui_camera ) : this( sprites, gui_camera, ScreenScale.HD, ScreenScale.HD ) {}
 
 		public void screen_anchor( Anchor anchor )                  { m_layout_screen_alignment = new AlignmentVector(    anchor    );  }
 		public void element_anchor( Anchor anchor )                 { m_layout_alignment        = new AlignmentVector(    anchor    );  }
@@ -371,7 +373,7 @@ namespace eltero
 	                                                                                                   { var element = new Background( m_camera, atlas_sprite, frame, tiny, m_sprites, new AlignmentVector( Anchor.MiddleCenter ), new AlignmentVector( Anchor.MiddleCenter ), calc_base_position(Vector2.zero), m_layout_page_id );
 			                                                                                                m_elements.Add( element );
 			                                                                                                return m_elements.Count-1; }
-		public void set_button_click_sound( AudioClip clip ) { m_button_click_sound = clip; }
+		public AudioClip button_click_sound { set { m_button_click_sound = value; } }
         public bool enabled { get { return ! m_disabled; } set { m_disabled         = ! value; } }
         
 		public bool visible

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Text;
 
 using UnityEngine;
+using eltero;
 
 public class CalvirelRegistrationSystem : MonoBehaviour
 {
@@ -12,6 +13,7 @@ public class CalvirelRegistrationSystem : MonoBehaviour
     public enum Errors
     {
         Success,
+        NoError = Success,
 
         // Errors returned from this class
         Busy,

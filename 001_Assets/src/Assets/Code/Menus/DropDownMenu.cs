@@ -1,5 +1,6 @@
 using System.Collections;
 using UnityEngine;
+using eltero;
 
 public class DropDownMenu : MonoBehaviour {
     public UIToggle headerToggle;

@@ -122,7 +122,7 @@ public class TrackUI : MonoBehaviour {
         if(Tutorial.Active())
         {
             m_results.set_button_enabled(replay_button_id, false);
-            m_results.sprite_pulse_hack = menu_button_id;
+            m_results.set_sprite_pulse_hack(menu_button_id);
         }
 
         m_results.anchors(SimpleGUI.Anchor.UpCenter, SimpleGUI.Anchor.Middle);

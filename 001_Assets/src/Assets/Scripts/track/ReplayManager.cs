@@ -14,6 +14,7 @@ namespace track {
         }
         public enum Mode {
             Record,
+            Recording = Record,
             Playback,
         }
         public enum Error {

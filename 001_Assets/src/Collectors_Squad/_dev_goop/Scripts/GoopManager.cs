@@ -830,7 +830,7 @@ public class GoopManager
 
     public void set_ios_push_token(string token)
     {
-        m_goop.ios_push_token = token;
+        m_goop.set_ios_push_token(token);
     }
 
 	public void flush()

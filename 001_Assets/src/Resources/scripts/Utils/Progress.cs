@@ -406,7 +406,7 @@ public class Progress
     {
         List<string> states_list = new List<string>(m_car_states.Count);
 
-        for(int i=0; i < CarResourceManager.car_ids_not_excluded.Count; i++) {
+        for(int i=0; i < CarResourceManager.car_ids_not_excluded.Length; i++) {
             string car_id = CarResourceManager.car_ids_not_excluded [i];
             CarState state = car_state (car_id);
             if (state.unlocked || state.scanned) {

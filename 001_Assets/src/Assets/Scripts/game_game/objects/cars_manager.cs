@@ -1,4 +1,5 @@
 using UnityEngine;
+using eltero;
 
 /// CarsManager class deals with initialization and physics updates of all car instances.
 public class CarsManager : MonoBehaviour

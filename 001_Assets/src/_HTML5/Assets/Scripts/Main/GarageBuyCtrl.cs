@@ -2,6 +2,7 @@ using UnityEngine;
 using System.Collections.Generic;
 
 using System.Linq;
+using eltero;
 
 public class GarageBuyCtrl : MonoBehaviour {
 

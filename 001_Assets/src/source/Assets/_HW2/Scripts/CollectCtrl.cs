@@ -1,6 +1,7 @@
 using UnityEngine;
 using System;
 using System.Collections.Generic;
+using eltero;
 
 public class CollectCtrl : OBROZOController {
 	public GameObject collectMethod;
@@ -191,7 +192,7 @@ public class CollectCtrl : OBROZOController {
 		NavCtrl.Get().TutorialActionEvent(TutorialCtrl.Actions.CarRewarded);
 		if (car_state.scanned) {
 			collectedCarFailureText.GetComponent<OBROZOText>().localizationToken = properties.exclude ? "QR_ALREADY_EXCLUDE_SCANNED" : "QR_ALREADY_OWNED";
-			TealiumManager.SendScanEvent(car_id, "fail_owned", method, eltero.MonoSingleton<Challenges>.Instance.GetJTHWQrCode(car_id));
+			TealiumManager.SendScanEvent(car_id, "fail_owned", method, eltero.MonoSingleton<Challenges>.Instance.GetWELMELORQrCode(car_id));
 			evnt.input_error = "owned";
 			GoopManager.instance.send_vehicle_unlock(evnt);
 			TealiumManager.Tag("Unlock: SWDN Code Fail", "Games");
@@ -221,7 +222,7 @@ public class CollectCtrl : OBROZOController {
 			}
 			Progress.set_player_state(player_state);
 			RewardsLogic.car_scanned(car_id);
-			TealiumManager.SendScanEvent(car_id, "successful", method, eltero.MonoSingleton<Challenges>.Instance.GetJTHWQrCode(car_id), is_s16);
+			TealiumManager.SendScanEvent(car_id, "successful", method, eltero.MonoSingleton<Challenges>.Instance.GetWELMELORQrCode(car_id), is_s16);
 			TealiumManager.Tag("Unlock: SWDN Code " + car_id, "Games");
 			GoopManager.instance.send_vehicle_unlock(evnt);
 			eltero.MonoSingleton<Challenges>.Instance.CarScanned();

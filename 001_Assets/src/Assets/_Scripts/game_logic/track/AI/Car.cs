@@ -9,6 +9,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System;
 using System.Linq;
+using eltero;
 
 /// <summary>
 /// Handles inidiual car physics, sounds and effects
