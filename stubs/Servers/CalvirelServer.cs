@@ -1,4 +1,4 @@
-// Stands in for the Calvirel account server: client and user tokens, child registration options, name suggestions, registration.
+// Stands in for the Calvirel account server: client and user tokens, child registration options, name suggestions, registration, car sync.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -20,6 +20,7 @@ namespace Servers
             public string UserName;
             public string Password;
             public long ConsumerId;
+            public HashSet<string> Cars = new HashSet<string>();
         }
 
         readonly Dictionary<string, Account> accounts = new Dictionary<string, Account>(StringComparer.OrdinalIgnoreCase);
@@ -82,6 +83,14 @@ namespace Servers
                     var created = new Account { UserName = name, Password = (string)body["Password"], ConsumerId = 100001 + accounts.Count };
                     accounts[name] = created;
                     return new JObject { ["userName"] = name, ["userToken"] = new JObject { ["consumerId"] = created.ConsumerId } };
+                case "collection/synccars":
+                    Account owner;
+                    if (!accounts.TryGetValue((string)body["userName"] ?? "", out owner))
+                    {
+                        return CalvirelError("E00202", "Unknown user");
+                    }
+                    owner.Cars.UnionWith(((JArray)body["carIdList"] ?? new JArray()).Select(c => (string)c));
+                    return new JObject { ["carIdList"] = new JArray(owner.Cars) };
             }
             return CalvirelError("E00404", "Unknown route");
         }
