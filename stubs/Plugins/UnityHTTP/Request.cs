@@ -42,11 +42,12 @@ namespace HTTP
 
 		public void AddHeader (string name, string value) { headers[name] = value; }
 
-		// Starts the call; the enumerator yields until it is done (response or exception set).
+		// Starts the call; the enumerator yields until it is done (response or exception set),
+		// each frame waiting up to its time for the answer, as the engine's frame does for WWW.
 		public IEnumerator Send ()
 		{
-			Task.Run(Run);
-			while (!isDone) yield return null;
+			Task task = Task.Run(Run);
+			while (!task.Wait(TimeSpan.FromSeconds(Math.Max(UnityEngine.Time.deltaTime, 0.001f)))) yield return null;
 		}
 
 		async Task Run ()

@@ -262,26 +262,29 @@ public class RewardsLogic
 		{
 		case CarResourceManager.VehicleSeries.City:
 			act_state.cars_scanned_since_track_unlock_city++;
+			Progress.set_auxillary_state(act_state);
 			check_for_scan_track_unlock(act_state.cars_scanned_since_track_unlock_city, TrackResourceManager.Environment.City);
 			series_preamble = "city_scans_";
 			break;
 		case CarResourceManager.VehicleSeries.Race:
 			act_state.cars_scanned_since_track_unlock_raceway++;
+			Progress.set_auxillary_state(act_state);
 			check_for_scan_track_unlock(act_state.cars_scanned_since_track_unlock_raceway, TrackResourceManager.Environment.Race);
 			series_preamble = "raceway_scans_";
 			break;
 		case CarResourceManager.VehicleSeries.Offroad:
 			act_state.cars_scanned_since_track_unlock_offroad++;
+			Progress.set_auxillary_state(act_state);
 			check_for_scan_track_unlock(act_state.cars_scanned_since_track_unlock_offroad, TrackResourceManager.Environment.OffRoad);
 			series_preamble = "offroad_scans_";
 			break;
 		case CarResourceManager.VehicleSeries.Workshop:
 			act_state.cars_scanned_since_track_unlock_workshop++;
+			Progress.set_auxillary_state(act_state);
 			check_for_scan_track_unlock(act_state.cars_scanned_since_track_unlock_workshop, TrackResourceManager.Environment.Workshop);
 			series_preamble = "workshop_scans_";
 			break;
 		}
-		Progress.set_auxillary_state(act_state);
 		string scan_achievement = null;
 		switch(total_scanned_in_this_series)
 		{

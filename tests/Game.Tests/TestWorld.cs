@@ -1,0 +1,94 @@
+// The world a test runs in: the engine reset, a fresh data folder, the game's statics as at a process start,
+// the config pointed at an in-process server stand-in on a free port.
+using System;
+using System.IO;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+static class TestWorld
+{
+	public static readonly string Repo = Path.GetFullPath(Path.Combine(Here(), "..", ".."));
+	public static Servers.Server Server;
+	static readonly int port = new Servers.Server(0).Port;
+	static readonly string resources = CopyResources();
+
+	// A fresh world: new data folder, the server stand-in started (fresh, in memory) or none.
+	public static void Start(bool withServer)
+	{
+		StopServer();
+		if (withServer) StartServer();
+		Restart(false);
+	}
+
+	// The program started again, the server left as it is; keepData: on the same device (PlayerPrefs, cache) as before.
+	public static void Restart(bool keepData)
+	{
+		Host.Reset();
+		if (!keepData) Host.DataFolder = Directory.CreateTempSubdirectory("hw-data-").FullName;
+		Host.ResourcesFolder = resources;
+		Host.StreamingAssetsFolder = Path.Combine(Repo, "001_Assets", "src", "StreamingAssets");
+		// the statics the game keeps for the life of the process
+		Set(typeof(eltero.Config), "s_root", null);
+		Set(typeof(eltero.GoopRequest), "s_num_requests", 0);
+		Set(typeof(eltero.AchievementsMgr), "s_instance", null);
+		foreach (FieldInfo flag in typeof(Loader).GetFields(BindingFlags.NonPublic | BindingFlags.Static)) if (flag.FieldType == typeof(bool)) flag.SetValue(null, false);
+		Set(typeof(GoopManager), "m_instance", Activator.CreateInstance(typeof(GoopManager), true));
+		Progress.Initialize();
+	}
+
+	// On the same port each time, so the config copy stays right.
+	public static void StartServer()
+	{
+		Server = new Servers.Server(port, Path.Combine(Repo, "stubs", "Servers")).Start();
+	}
+
+	// Loader's boot, as the first scene starts it; the menu scene it loads is empty here.
+	// With a server: waits for the title settings and the car data.
+	public static void Boot()
+	{
+		Host.RegisterScene("main", () => { });
+		Loader.load_main();
+		AssetBundleManager assets = eltero.MonoSingleton<AssetBundleManager>.Instance;
+		if (Server != null) RunUntil(() => assets.has_downloaded_car_data && !assets.has_pending_requests);
+	}
+
+	public static void StopServer()
+	{
+		Server?.Stop();
+		Server = null;
+	}
+
+	// Runs frames until cond holds or maxSeconds of game time have passed; says whether it held.
+	public static bool RunUntil(Func<bool> cond, float maxSeconds = 10f)
+	{
+		for (float t = 0; t < maxSeconds; t += 1f / 30f)
+		{
+			if (cond()) return true;
+			Host.Frame(1f / 30f);
+		}
+		return cond();
+	}
+
+	static void Set(Type type, string field, object value)
+	{
+		type.GetField(field, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, value);
+	}
+
+	static string CopyResources()
+	{
+		string dir = Directory.CreateTempSubdirectory("hw-resources-").FullName;
+		string from = Path.Combine(Repo, "001_Assets", "src", "Resources");
+		foreach (string file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+		{
+			string to = Path.Combine(dir, Path.GetRelativePath(from, file));
+			Directory.CreateDirectory(Path.GetDirectoryName(to));
+			File.Copy(file, to);
+		}
+		string config = Path.Combine(dir, "config.xml");
+		File.WriteAllText(config, File.ReadAllText(config).Replace("127.0.0.1:8642", "127.0.0.1:" + port));
+		return dir;
+	}
+
+	static string Here([CallerFilePath] string file = "") { return Path.GetDirectoryName(file); }
+}
