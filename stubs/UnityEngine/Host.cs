@@ -69,8 +69,7 @@ namespace UnityEngine
             Input.NextFrame();
             if (mouseTarget != null && Input.GetMouseButton(0)) SendMouse("OnMouseDrag");
 
-            foreach (MonoBehaviour b in behaviours.ToArray())
-                if (b.live && !b.started) { b.started = true; Call(b, "Start"); }
+            StartNew();
 
             fixedAccumulator += Time.deltaTime;
             while (Time.fixedDeltaTime > 0 && fixedAccumulator >= Time.fixedDeltaTime)
@@ -99,6 +98,7 @@ namespace UnityEngine
                 if (!inv.owner.destroyed) Call(inv.owner, inv.method);
             }
 
+            StartNew(); // as Unity's delayed start: what Update and coroutines made starts before LateUpdate
             Each("LateUpdate");
             foreach (MonoBehaviour b in behaviours.ToArray())
                 if (b.live && b.started) { Camera cam = b.GetComponent<Camera>(); if (cam != null && cam.enabled) Call(b, "OnPostRender"); }
@@ -109,6 +109,12 @@ namespace UnityEngine
             foreach (var e in due) DestroyNow(e.Key);
 
             if (pendingLevel != null) { string level = pendingLevel; pendingLevel = null; LoadScene(level); }
+        }
+
+        static void StartNew()
+        {
+            foreach (MonoBehaviour b in behaviours.ToArray())
+                if (b.live && !b.started) { b.started = true; Call(b, "Start"); }
         }
 
         public static void Run(float seconds, float dt = 1f / 30f)

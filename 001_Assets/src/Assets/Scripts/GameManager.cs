@@ -649,7 +649,7 @@ public class GameManager : MonoBehaviour {
         // Update car stats 
         Progress.CarState pcar_state = Progress.car_state(Config.player_car);
         pcar_state.stats.total_race_time += results.track_time;
-        pcar_state.stats.fastest_race_time = Mathf.Min(pcar_state.stats.fastest_race_time, results.track_time);
+        pcar_state.stats.fastest_race_time = pcar_state.stats.total_races == 0 ? results.track_time : Mathf.Min(pcar_state.stats.fastest_race_time, results.track_time);
         pcar_state.stats.slowest_race_time = Mathf.Max(pcar_state.stats.slowest_race_time, results.track_time);
         pcar_state.stats.total_races++; 
 
@@ -669,7 +669,7 @@ public class GameManager : MonoBehaviour {
         // Update track stats 
         Progress.TrackState track_state = Progress.track_state(Config.track);
         track_state.stats.total_race_time += results.track_time;
-        track_state.stats.fastest_race_time = Mathf.Min(track_state.stats.fastest_race_time, results.track_time);
+        track_state.stats.fastest_race_time = track_state.stats.total_races == 0 ? results.track_time : Mathf.Min(track_state.stats.fastest_race_time, results.track_time);
         track_state.stats.slowest_race_time = Mathf.Max(track_state.stats.slowest_race_time, results.track_time);
         track_state.stats.total_races++; 
 

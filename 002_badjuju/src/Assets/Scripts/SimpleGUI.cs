@@ -697,7 +697,7 @@ namespace eltero
 		{
 			float scale = 1.0f;
 			int  difference = (int)base_scale - (int)actual_scale;
-			if( difference < 0 ) scale = Mathf.Pow( 2.0f, 1.0f / -difference ); else scale = Mathf.Pow( 2.0f, difference );
+			if( difference < 0 ) scale = Mathf.Pow( 2.0f, 1.0f / -difference ); else scale = Mathf.Pow( 0.5f, difference );
 			return scale;
 		}
 		void update_layout()
