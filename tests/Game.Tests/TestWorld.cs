@@ -34,6 +34,7 @@ static class TestWorld
 		Set(typeof(eltero.AchievementsMgr), "s_instance", null);
 		foreach (FieldInfo flag in typeof(Loader).GetFields(BindingFlags.NonPublic | BindingFlags.Static)) if (flag.FieldType == typeof(bool)) flag.SetValue(null, false);
 		Set(typeof(GoopManager), "m_instance", Activator.CreateInstance(typeof(GoopManager), true));
+		foreach (FieldInfo alerts in typeof(RewardsLogic).GetFields(BindingFlags.NonPublic | BindingFlags.Static)) if (alerts.FieldType.Name.StartsWith("Queue")) alerts.FieldType.GetMethod("Clear").Invoke(alerts.GetValue(null), null);
 		Progress.Initialize();
 	}
 

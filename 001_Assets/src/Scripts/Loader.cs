@@ -9,10 +9,21 @@ public class Loader : MonoSingleton<Loader>
 	public const uint track_background_resolution = 1024;
 
 	private static bool m_booted = false;
+	private static bool m_car_data_refreshed = false;
 
 	public static void load_main()
 	{
 		boot();
+		Instance.StartCoroutine( Instance.load_main_internal() );
+	}
+
+	private IEnumerator load_main_internal()
+	{
+		// the menus list the player's cars: the first time, wait for the car data
+		while ( !m_car_data_refreshed )
+		{
+			yield return null;
+		}
 		Application.LoadLevel( "main" );
 	}
 
@@ -52,6 +63,7 @@ public class Loader : MonoSingleton<Loader>
 		{
 			yield return null;
 		}
+		m_car_data_refreshed = true;
 		assets.refresh_track_data();
 		S16Cars.Instance.RefreshFromGoop();
 		Challenges.Instance.RefreshRedirectQRCodesFromGoop();
