@@ -85,6 +85,7 @@ public static class Program
 				if ( go != null && cover != null ) { Console.WriteLine( "  (" + go.name + " is behind " + cover.transform.parent.name + ")" ); return false; }
 				if ( go != null ) { Host.Click( go ); UICamera.HostClick( go ); }
 				else if ( GUI.Drawn.Any( d => d.Contains( ": " + rest ) ) ) GUI.HostClick( rest );
+				else if ( TrackScene.Click( rest ) ) { }
 				else { Console.WriteLine( "  (nothing named " + rest + " on screen)" ); return false; }
 				break;
 			case "call":
@@ -110,6 +111,9 @@ public static class Program
 				Host.SetTouches( p );
 				Host.SetMouse( p.x, p.y, true );
 				break;
+			case "tilt":
+				Host.SetAcceleration( new Vector3( float.Parse( rest ), 0, 0 ) );
+				break;
 			case "release":
 				Host.SetTouches();
 				Host.SetMouse( Input.mousePosition.x, Input.mousePosition.y, false );
@@ -124,7 +128,7 @@ public static class Program
 				return true;
 			case "help":
 				Console.WriteLine( "  click <name|path>  call <object> <method> [arg]  type [field] <text>  key <KeyCode>\n" +
-				                   "  touch <x> <y>  release  scan <text>  wait <seconds>  show  quit" );
+				                   "  touch <x> <y>  release  tilt <x>  scan <text>  wait <seconds>  show  quit" );
 				return false;
 			default:
 				Console.WriteLine( "  unknown command (help lists them)" );
@@ -191,6 +195,7 @@ public static class Program
 			}
 		if ( eltero.PopupMgr.PopupIsShowing ) o.Append( "  popup: " + eltero.PopupMgr.Title + " - " + eltero.PopupMgr.Text + "\n" );
 		if ( GUI.Drawn.Count > 0 ) o.Append( "  gui: " + string.Join( ", ", GUI.Drawn ) + "\n" );
+		if ( Application.loadedLevelName == "track" ) o.Append( "  race: " + string.Join( "  ", TrackScene.Drawn().Select( d => d.Key ) ) + "\n" );
 		return o.ToString();
 	}
 
