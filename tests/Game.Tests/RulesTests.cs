@@ -72,6 +72,8 @@ public class RulesTests
 		Progress.set_player_state(player);
 		Progress.CarState car = Progress.car_state("BDD15");
 		car.upgrade(new Progress.CarAttributes(3, 3, 3, 3));
+		car.stats.total_races = 1;
+		car.stats.fastest_race_time = 40f;
 		Progress.set_car_state("BDD15", car);
 		Progress.TrackState track = Progress.track_state("city_easy_002");
 		track.unlocked = true;
@@ -91,6 +93,7 @@ public class RulesTests
 
 		Assert.Equal(700, Coins); // the larger earned (1000) less the larger spent (300)
 		Assert.Equal(car.attribs.speed, Progress.car_state("BDD15").attribs.speed);
+		Assert.Equal(40f, Progress.car_state("BDD15").stats.fastest_race_time); // a side that never raced has no time to keep
 		Progress.TrackState merged = Progress.track_state("city_easy_002");
 		Assert.True(merged.unlocked);
 		Assert.Equal(5, merged.stats.total_races);

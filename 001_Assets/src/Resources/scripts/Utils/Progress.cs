@@ -29,7 +29,7 @@ public class Progress
         public void merge(Stats rhs)
         {
             total_race_time = Math.Max(total_race_time, rhs.total_race_time);
-            fastest_race_time = Math.Min(fastest_race_time, rhs.fastest_race_time);
+            fastest_race_time = total_races == 0 ? rhs.fastest_race_time : rhs.total_races == 0 ? fastest_race_time : Math.Min(fastest_race_time, rhs.fastest_race_time);
             slowest_race_time = Math.Max(slowest_race_time, rhs.slowest_race_time);
             total_races = Math.Max(total_races, rhs.total_races);
             num_wins_first = Math.Max(num_wins_first, rhs.num_wins_first);
