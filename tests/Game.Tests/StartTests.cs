@@ -6,21 +6,6 @@ using Xunit;
 
 public class StartTests
 {
-	// The program's start on a new device: its scenes, the bumper first, frames until the main menu shows.
-	static NavCtrl Start()
-	{
-		TestWorld.Start(withServer: true);
-		// the menus' statics as at a process start (a race before may have set them)
-		TutorialCtrl.currentStep = TutorialCtrl.Steps.Unset;
-		NavCtrl.startScreen = string.Empty;
-		OBROZOButtonBehavior.ClearPermittedButtons();
-		Program.Setup(Host.DataFolder, Host.ResourcesFolder);
-		Host.LoadScene("bumper");
-		Assert.True(TestWorld.RunUntil(() => Application.loadedLevelName == "main", 30f));
-		TestWorld.RunUntil(() => false, 1f);
-		return NavCtrl.Get();
-	}
-
 	static void Type(string line) { Program.Command(line); }
 
 	static string Text(GameObject go) { return go.GetComponent<TextMesh>().text; }
@@ -28,7 +13,7 @@ public class StartTests
 	[Fact]
 	public void BootsOnceThenShowsTheMainMenuWithTheMotdOnce()
 	{
-		NavCtrl nav = Start();
+		NavCtrl nav = TestWorld.StartGame();
 
 		// the boot: progress, a backend session, the car data downloaded, the S16 awards from the title settings
 		Assert.True(GoopManager.instance.has_session);
@@ -61,7 +46,7 @@ public class StartTests
 	[Fact]
 	public void NavigatesScreensAndOverlaysForwardAndBackOnceTheTutorialLetsIt()
 	{
-		NavCtrl nav = Start();
+		NavCtrl nav = TestWorld.StartGame();
 		Type("click MotdCloseButton");
 
 		// the tutorial's first step: log in; only the login button works

@@ -54,6 +54,21 @@ static class TestWorld
 		if (Server != null) RunUntil(() => assets.has_downloaded_car_data && !assets.has_pending_requests);
 	}
 
+	// The program's start on a new device, as the Player joins it: its scenes, the bumper first, frames until the main menu.
+	public static NavCtrl StartGame()
+	{
+		Start(withServer: true);
+		// the menus' statics as at a process start (a race before may have set them)
+		TutorialCtrl.currentStep = TutorialCtrl.Steps.Unset;
+		NavCtrl.startScreen = string.Empty;
+		OBROZOButtonBehavior.ClearPermittedButtons();
+		Program.Setup(Host.DataFolder, Host.ResourcesFolder);
+		Host.LoadScene("bumper");
+		Xunit.Assert.True(RunUntil(() => Application.loadedLevelName == "main", 30f));
+		RunUntil(() => false, 1f);
+		return NavCtrl.Get();
+	}
+
 	public static void StopServer()
 	{
 		Server?.Stop();
