@@ -23,12 +23,12 @@ public static class MainScene
 		"settingsOverlay | SettingsCtrl | | mainScreen/SettingsClose=Close controlsScreen/closeButton=Close controlsScreen/playButton=TrackPlay mainScreen/ControlsButton=GoControls mainScreen/LanguageButton=GoLanguage mainScreen/ResetButton=GoReset resetScreen/ResetConfirmButton=ResetProgressButton resetScreen/ResetCancel=Close languageScreen/LanguageClose=Close",
 		"mmOverlay | MMCtrl | MissionCloseButton rewardScreen/MMRewardNextButton introScreen/MMStartButton | progressScreen/MMProgressClose=Close",
 		"newMRSRegistrationOverlay | NewMRSSystemNotificationOverlay | | NewMRSClose=OnCloseButton NewMRSRegister=OnRegisterButton",
-		"parentalOverlay | ParentalGateCtrl | | ParentalClose=Close Key0=KeyPadClick(0) Key1=KeyPadClick(1) Key2=KeyPadClick(2) Key3=KeyPadClick(3) Key4=KeyPadClick(4) Key5=KeyPadClick(5) Key6=KeyPadClick(6) Key7=KeyPadClick(7) Key8=KeyPadClick(8) Key9=KeyPadClick(9)",
 		"legalOverlay | LegalInfoCtrl | SettingsCloseButton SettingsPrivacyStatementButton | privacyButton=ShowPrivacy eulaButton=ShowEula fullPrivacyButton=openPrivacyLink",
 		"statsOverlay | GarageStatsCtrl | | StatsClose=Close selectorScreen/MyStatsButton=GoPlayerStats selectorScreen/AchievementsButton=GoAchivements",
 		"scoreOverlay | LeaderboardCtrl | | LeaderboardClose=Close",
 		"trackUnlockOverlay | TrackUnlockCtrl | | TrackUnlockClose=Close playButton=GoPlay",
 		"s16NotificationOverlay | S16Notification | | S16Close=OnCloseButton",
+		"parentalOverlay | ParentalGateCtrl | | ParentalClose=Close Key0=KeyPadClick(0) Key1=KeyPadClick(1) Key2=KeyPadClick(2) Key3=KeyPadClick(3) Key4=KeyPadClick(4) Key5=KeyPadClick(5) Key6=KeyPadClick(6) Key7=KeyPadClick(7) Key8=KeyPadClick(8) Key9=KeyPadClick(9)",	// last: drawn over the overlays that open it
 	};
 
 	// the buttons of the controllers inside screens and overlays (made under each object holding one, once Fill made them)
@@ -113,7 +113,7 @@ public static class MainScene
 		CollectCtrl.qrButton: =CollectQrCodeButton
 		CollectCtrl.keycodeButton: =CollectKeyCodeButton
 		CollectCtrl.helpButton: =CollectQrCodeHelpButton
-		CollectCtrl.qrCodeTutorialPrefab: QRIntroHelp
+		CollectCtrl.qrCodeTutorialPrefab: ! QRIntroHelp
 		CollectCtrl.qrCodeTutorialOverlay: !
 		CollectCtrl.unavailable_coins_text: ^collectCoins TextMesh
 		QRIntroHelp.qrAnimGroup: Animation QRAnimationGroup
@@ -129,7 +129,15 @@ public static class MainScene
 		CollectionCtrl.grids: =grid0, =grid1
 		CollectionCarPodSmallCtrl.carText: UILabel
 		CollectionCarPodSmallCtrl.carSprite: UITexture
-		CollectionCtrl.costText: ^purchaseView
+		CollectionCtrl.costText: ^selectedCar/purchaseView
+		CollectionCtrl.carView: ^selectedCar
+		CollectionCtrl.purchaseView: ^selectedCar
+		CollectionCtrl.errorView: ^selectedCar UILabel UILocalize
+		CollectionCtrl.goldenCarNotAvailErrorView: ^selectedCar
+		CollectionCtrl.selectedCarGarageButton: ^selectedCar/carView
+		CollectionCtrl.selectedCarRaceButton: ^selectedCar/carView
+		CollectionCtrl.selectedCarBuyButton: ^selectedCar/carView
+		CollectionCtrl.selectedCarScanButton: ^selectedCar/carView
 		DropDownMenu.MenuItemPrefab: DropDownMenuItem
 		DropDownMenu.headerToggle: UIToggle BoxCollider
 		DropDownMenuItem.label: UILabel UILocalize
@@ -325,6 +333,19 @@ public static class MainScene
 		Items( cars.carsFiltersDropdown, "all-cars", "my-cars" );
 		Items( cars.sortFiltersDropdown, "name", "newest", "make", "color", "style" );
 		nav.fastFourChallengeScreen.GetComponent<FastFourChallengeCtrl>().carRewardCtrl.Simple = true;
+		// the selected car's buttons: hooks given the selected pod's car id
+		CollectionCarPodSmallCtrl selected = cars.selectedCar.GetComponent<CollectionCarPodSmallCtrl>();
+		foreach ( var (button, act) in new (GameObject, Action<string>)[] { ( cars.selectedCarBuyButton, cars.BuyCar ), ( cars.selectedCarGarageButton, cars.GoGarage ), ( cars.selectedCarRaceButton, cars.GoRace ), ( cars.selectedCarScanButton, id => cars.GoScan() ) } )
+		{
+			var a = act;
+			button.AddComponent<BoxCollider>();
+			button.AddComponent<UIButton>().onClick = () => a( selected.car_id );
+		}
+		cars.errorView.GetComponent<UILocalize>().key = "NOT_ENOUGH_COINS";
+		// the QR help's animation: its clip ends in the event that closes the help
+		AnimationClip qrClip = new AnimationClip();
+		qrClip.AddEvent( new AnimationEvent { time = 3f, functionName = "animationEnded" } );
+		nav.collectScreen.GetComponent<CollectCtrl>().qrCodeTutorialPrefab.GetComponent<QRIntroHelp>().qrAnimGroup.animation.clip = qrClip;
 		foreach ( string line in Inner )
 		{
 			string[] col = line.Split( '|' );

@@ -22,6 +22,7 @@ public static class Program
 		Host.RegisterScene( "bumper", BumperScene.Build );
 		Host.RegisterScene( "main", MainScene.Build );
 		Host.RegisterScene( "track", TrackScene.Build );
+		Host.RegisterScene( "editor", EditorScene.Build );
 	}
 
 	// the repo above the current folder, the program's or (run from elsewhere) the source's
@@ -46,16 +47,20 @@ public static class Program
 
 	public static void Main( string[] args )
 	{
-		bool verbose = args.Contains( "-v" );
-		string data = args.FirstOrDefault( a => a != "-v" );
+		bool verbose = args.Contains( "-v" ), editor = args.Contains( "editor" );
+		string data = args.FirstOrDefault( a => a != "-v" && a != "editor" );
 		Setup( data );
 		var log = new StreamWriter( Path.Combine( Host.DataFolder, "player.log" ), false ) { AutoFlush = true };
 		Host.LogWriter = new Log( log, verbose );
 		Console.WriteLine( "Data folder: " + Host.DataFolder + " (log: player.log). Type 'help' for the commands." );
 
-		Host.LoadScene( "bumper" );
-		Console.WriteLine( "[bumper] playing..." );
-		RunUntil( () => Application.loadedLevelName == "main", 30f );
+		if ( editor ) Host.LoadScene( "editor" );	// the developer's track editor instead of the game
+		else
+		{
+			Host.LoadScene( "bumper" );
+			Console.WriteLine( "[bumper] playing..." );
+			RunUntil( () => Application.loadedLevelName == "main", 30f );
+		}
 		Host.Run( 2f, Step );
 		Show();
 
@@ -81,7 +86,7 @@ public static class Program
 		{
 			case "click":
 				GameObject go = Named( rest );
-				GameObject cover = go == null ? null : All().FirstOrDefault( g => g.name.ToLower() == "collideroverlay" && !go.transform.IsChildOf( g.transform.parent ) );
+				GameObject cover = go == null ? null : All().FirstOrDefault( g => g.name.ToLower() == "collideroverlay" && !go.transform.IsChildOf( g.transform.parent ) && Order( g.transform ) > Order( go.transform ) );
 				if ( go != null && cover != null ) { Console.WriteLine( "  (" + go.name + " is behind " + cover.transform.parent.name + ")" ); return false; }
 				if ( go != null ) { Host.Click( go ); UICamera.HostClick( go ); }
 				else if ( GUI.Drawn.Any( d => d.Contains( ": " + rest ) ) ) GUI.HostClick( rest );
@@ -97,6 +102,13 @@ public static class Program
 				int cut = rest.IndexOf( ' ' );
 				if ( cut > 0 && Named( rest.Substring( 0, cut ), false ) is GameObject field && field.GetComponent<UIInput>() != null )
 				{ input = field.GetComponent<UIInput>(); rest = rest.Substring( cut + 1 ); }
+				if ( input == null && !Visible<UIInput>().Any() && GUI.Drawn.Any( d => d.StartsWith( "field: " ) ) )
+				{	// an OnGUI text field, by its number (from 1) in the drawing order
+					if ( !( cut > 0 && int.TryParse( rest.Substring( 0, cut ), out int gui ) ) ) gui = 1;
+					else rest = rest.Substring( cut + 1 );
+					GUI.HostType( gui, rest );
+					break;
+				}
 				input = input ?? Visible<UIInput>().FirstOrDefault() ?? throw new ArgumentException( "no text field on screen" );
 				input.value = rest;
 				break;
@@ -127,7 +139,7 @@ public static class Program
 			case "show":
 				return true;
 			case "help":
-				Console.WriteLine( "  click <name|path>  call <object> <method> [arg]  type [field] <text>  key <KeyCode>\n" +
+				Console.WriteLine( "  click <name|path>  call <object> <method> [arg]  type [field|n] <text>  key <KeyCode>\n" +
 				                   "  touch <x> <y>  release  tilt <x>  scan <text>  wait <seconds>  show  quit" );
 				return false;
 			default:
@@ -168,6 +180,13 @@ public static class Program
 	// ---- what is on screen ----
 	static IEnumerable<GameObject> All() { return UnityEngine.Object.FindObjectsOfType<Transform>().Select( t => t.gameObject ); }
 	static IEnumerable<T> Visible<T>() where T : Component { return UnityEngine.Object.FindObjectsOfType<T>(); }
+	// where the part holding t comes among the scene root's parts: later parts are drawn over earlier ones
+	static int Order( Transform t )
+	{
+		while ( t.parent != null && t.parent.parent != null ) t = t.parent;
+		for ( int i = 0; t.parent != null && i < t.parent.childCount; i++ ) if ( t.parent.GetChild( i ) == t ) return i;
+		return 0;
+	}
 	static string PathOf( GameObject g ) { return g.transform.parent == null ? "/" + g.name : PathOf( g.transform.parent.gameObject ) + "/" + g.name; }
 
 	public static string Screen()

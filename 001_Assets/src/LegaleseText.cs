@@ -210,7 +210,7 @@ public class LegaleseText : MonoBehaviour
             {
                 sb.Append("[b]");
                 sb.Append('O', maxCharsPerLine);
-                sb.Append("[\b]");
+                sb.Append("[/b]");
             }
             else
             {
@@ -244,7 +244,7 @@ public class LegaleseText : MonoBehaviour
             {
                 sb.Append("[b]");
                 sb.Append('O', maxCharsPerLine);
-                sb.Append("[\b]");
+                sb.Append("[/b]");
             }
         }
 

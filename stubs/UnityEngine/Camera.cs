@@ -93,6 +93,7 @@ namespace UnityEngine
     {
         static readonly List<string> drawn = new List<string>();
         static readonly List<string> pending = new List<string>();
+        static readonly Dictionary<int, string> typed = new Dictionary<int, string>();
         static int frame = -1;
         public static List<string> Drawn { get { if (Time.frameCount != frame) { frame = Time.frameCount; drawn.Clear(); } return drawn; } }
 
@@ -106,8 +107,17 @@ namespace UnityEngine
             Note("toggle: " + text + " = " + (value ? "on" : "off"));
             return value;
         }
-        public static string TextField(Rect r, string text) { Note("field: " + text); return text; }
+        // the host types text into the n-th text field (from 1, in drawing order) with GUI.HostType
+        public static void HostType(int n, string text) { typed[n] = text; }
+        public static string TextField(Rect r, string text)
+        {
+            int n = Drawn.FindAll(d => d.StartsWith("field: ")).Count + 1;
+            if (typed.Remove(n, out string t)) text = t;
+            Note("field: " + text);
+            return text;
+        }
         public static float HorizontalSlider(Rect r, float value, float left, float right) { Note("slider: " + value); return value; }
-        public static void DrawTexture(Rect r, Texture image) { }
+        // noted with the image's name and its centre in screen points (y up, as Input.mousePosition)
+        public static void DrawTexture(Rect r, Texture image) { Note("image: " + image.name + " " + r.center.x.ToString("0") + " " + (Screen.height - r.center.y).ToString("0")); }
     }
 }

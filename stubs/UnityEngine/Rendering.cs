@@ -231,13 +231,27 @@ namespace UnityEngine
         public void Emit(int count) { particleCount += count; }
     }
 
+    // Plays no motion; the clip's events reach the object's scripts at their times.
     public class Animation : Behaviour
     {
+        public AnimationClip clip { get; set; }
         public bool isPlaying { get; private set; }
-        public bool Play() { isPlaying = true; return true; }
-        public void Stop() { isPlaying = false; }
+        public bool Play() { Stop(); isPlaying = true; Events((b, e) => b.Invoke(e.functionName, e.time)); return true; }
+        public void Stop() { isPlaying = false; Events((b, e) => b.CancelInvoke(e.functionName)); }
         public void Rewind() { }
+        void Events(Action<MonoBehaviour, AnimationEvent> act)
+        {
+            if (clip != null) foreach (AnimationEvent e in clip.events) foreach (MonoBehaviour b in GetComponents<MonoBehaviour>()) act(b, e);
+        }
     }
+
+    public class AnimationClip : Object
+    {
+        public AnimationEvent[] events = new AnimationEvent[0];
+        public void AddEvent(AnimationEvent e) { Array.Resize(ref events, events.Length + 1); events[events.Length - 1] = e; }
+    }
+
+    public class AnimationEvent { public float time; public string functionName; }
 
     public static class Handheld
     {

@@ -44,6 +44,7 @@ public class Loader : MonoSingleton<Loader>
 		Progress.Initialize();
 		new GameObject( "GoopDriver" ).AddComponent<GoopDriver>();
 		GoopDriver.Initialize();
+		Instance.gameObject.AddComponent<TealiumManager>();
 		MonoSingleton<AssetBundleManager>.Instance.initialize();
 		Instance.StartCoroutine( Instance.refresh_from_goop() );
 	}

@@ -150,7 +150,7 @@ public class TutorialCtrl : MonoBehaviour
   // This skips the tutorial.
   public void SkipTutorial()
   {
-    currentStep = Steps.Done;
+    SetStep( Steps.Done );
     ResetExisting();
     gameObject.SetActive( false );
   }
