@@ -342,6 +342,9 @@ public static class MainScene
 			button.AddComponent<UIButton>().onClick = () => a( selected.car_id );
 		}
 		cars.errorView.GetComponent<UILocalize>().key = "NOT_ENOUGH_COINS";
+		// the Mission Madness button's pulse while a mission is new
+		SceneKit.Find( "MainMMButton" ).AddComponent<TweenScale>();
+		SceneKit.Find( "MainMMButton" ).AddComponent<MMButtonAlert>();
 		// the QR help's animation: its clip ends in the event that closes the help
 		AnimationClip qrClip = new AnimationClip();
 		qrClip.AddEvent( new AnimationEvent { time = 3f, functionName = "animationEnded" } );

@@ -26,7 +26,7 @@ public class GarageController : OBROZOController {
 
   private static void ConfigForFastFourChallenge(string fastFourCarId) {
     var car = CarResourceManager.properties(fastFourCarId);
-    var environment = (TrackResourceManager.Environment)car.vehicle_series;
+    var environment = (TrackResourceManager.Environment)Enum.Parse(typeof(TrackResourceManager.Environment), car.vehicle_series.ToString(), true);
     string trackId = MostAdvancedUnlockedTrack(environment);
     track.Config.set_for_ff_challenge(trackId, fastFourCarId);
   }
