@@ -75,6 +75,7 @@ public static class Program
 			catch ( Exception e ) { Console.WriteLine( "  " + e.Message ); continue; }
 			Show();
 		}
+		Application.Quit();	// as the app closing: OnApplicationQuit, PlayerPrefs saved
 	}
 
 	// One typed command; false when there is nothing new to show.
