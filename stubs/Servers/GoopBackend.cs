@@ -31,7 +31,10 @@ namespace Servers
 
         public IReadOnlyList<JObject> Events(string schema_id)
         {
-            return events.ContainsKey(schema_id) ? events[schema_id] : new List<JObject>();
+            lock (events)
+            {
+                return events.ContainsKey(schema_id) ? events[schema_id].ToList() : new List<JObject>();
+            }
         }
 
         // as GoopRequest.sign_request: HMAC-MD5 keyed by "<url>___<METHOD>___<key>___<private>", over the body (POST) or the url
@@ -112,11 +115,14 @@ namespace Servers
                 return Fail("Session not found");
             }
             string schema_id = (string)body["event_schema_id"] ?? "";
-            if (!events.ContainsKey(schema_id))
+            lock (events)
             {
-                events[schema_id] = new List<JObject>();
+                if (!events.ContainsKey(schema_id))
+                {
+                    events[schema_id] = new List<JObject>();
+                }
+                events[schema_id].Add(body);
             }
-            events[schema_id].Add(body);
 
             string player_id = sessions[session_id].PlayerId;
             JObject payload = body["payload"] as JObject ?? new JObject();

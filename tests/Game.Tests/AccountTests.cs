@@ -157,7 +157,7 @@ public class AccountTests
 		Type("click LoginButton");
 		Assert.True(TestWorld.RunUntil(() => CalvirelRegistrationSystem.UserHasLoggedIn && Progress.cars_available().Contains(car), 15f));
 		Assert.Equal(coins, Progress.player_state().coins);
-		Assert.NotEmpty(TestWorld.Server.Events("collectors_api"));
+		Assert.True(TestWorld.RunUntil(() => TestWorld.Server.Events("collectors_api").Count > 0));
 	}
 
 	[Fact]

@@ -41,7 +41,7 @@ public class UnlockTests
 		Assert.True(Progress.car_state("BFC51").scanned);
 		Assert.Equal(coins + 1000 + 500 + 150, Coins);
 		Assert.Equal("Ferrari F12 Berlinetta", Text("textCarName"));
-		Assert.Single(TestWorld.Server.Events("vehicle_unlock"));
+		Assert.True(TestWorld.RunUntil(() => TestWorld.Server.Events("vehicle_unlock").Count == 1));
 		Type("click CarRewardCloseButton");
 		Assert.Equal("garage", nav.CurrentScreen());
 		Assert.True(nav.s16NotificationOverlay.activeSelf);
