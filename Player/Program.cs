@@ -26,7 +26,7 @@ public static class Program
 	}
 
 	// the repo above the current folder, the program's or (run from elsewhere) the source's
-	static string Repo( [System.Runtime.CompilerServices.CallerFilePath] string source = "" )
+	public static string Repo( [System.Runtime.CompilerServices.CallerFilePath] string source = "" )
 	{
 		foreach ( string start in new[] { Environment.CurrentDirectory, AppContext.BaseDirectory, Path.GetDirectoryName( source ) } )
 			for ( DirectoryInfo d = new DirectoryInfo( start ); d != null; d = d.Parent )

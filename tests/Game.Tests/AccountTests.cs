@@ -5,13 +5,10 @@ using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
+using static TestWorld;
 
 public class AccountTests
 {
-	static void Type(string line) { Program.Command(line); }
-
-	static string Text(string name) { GameObject go = Program.Named(name); return go.GetComponent<TextMesh>()?.text ?? go.GetComponent<UILabel>().text; }
-
 	// the parental gate's code as a grown-up reads it (the number words shown), and typed
 	static string GateCode()
 	{

@@ -3,17 +3,10 @@
 using System.Linq;
 using UnityEngine;
 using Xunit;
+using static TestWorld;
 
 public class GarageTests
 {
-	static void Type(string line) { Program.Command(line); }
-
-	static string Label(string name) { return Program.Named(name).GetComponent<UILabel>().text; }
-
-	static string Mesh(string name) { return Program.Named(name).GetComponent<TextMesh>().text; }
-
-	static int Coins() { return Progress.player_state().coins; }
-
 	// a new player past the tutorial, on the screen the button opens
 	static NavCtrl Open(string button)
 	{
@@ -32,7 +25,7 @@ public class GarageTests
 		string first = garage.currentCarId;
 		Assert.Contains(first, Progress.cars_available());
 		Assert.Equal("4/" + CarResourceManager.car_ids_not_excluded.Length, Label("collectionCountText"));
-		Assert.Equal(CarResourceManager.properties(first).name, Mesh("carObjects0"));
+		Assert.Equal(CarResourceManager.properties(first).name, Text("carObjects0"));
 
 		// a button, then a swipe on the car, cycle through the owned cars (and back)
 		Type("click GarageCycleRight");
@@ -58,7 +51,7 @@ public class GarageTests
 		Type("click garageNGUI/SpeedStat");
 		Type("click upgradeButton");
 		Assert.Equal(speed + 1, Progress.car_state(first).attribs.speed);
-		Assert.Equal(10000 - cost + 50, Coins());
+		Assert.Equal(10000 - cost + 50, Coins);
 		Assert.StartsWith("[FF6022]" + (speed + 1), Label("statSpeed"));
 
 		// at the cap no upgrade is offered
@@ -105,7 +98,7 @@ public class GarageTests
 		Assert.True(overlay.successScreen.activeSelf);
 		Progress.CarAttributes after = Progress.car_state(id).attribs;
 		Assert.Equal((before.speed + 2, before.durability + 1, before.acceleration), (after.speed, after.durability, after.acceleration));
-		Assert.Equal(10000 - total + 50, Coins());
+		Assert.Equal(10000 - total + 50, Coins);
 		Assert.Contains((before.speed + 2).ToString(), Label("statSpeed"));
 	}
 
@@ -123,22 +116,22 @@ public class GarageTests
 		}
 
 		Buy("Offroad", "E");
-		Assert.Equal("You don't have enough coins.", Mesh("failureText"));
+		Assert.Equal("You don't have enough coins.", Text("failureText"));
 		Type("click failureScreen/GarageBuyCancelButton");
 
 		// the one off-road tier E car not owned at the start: unlocked, paid (less "brand_new"'s 50), shown in the garage
 		Type("click CheatAddCoins");
 		Buy("Offroad", "E");
-		Assert.Equal("Mountain Mauler", Mesh("successCarText"));
+		Assert.Equal("Mountain Mauler", Text("successCarText"));
 		Assert.True(Progress.car_state("BDC94").unlocked);
-		Assert.Equal(10000 - 1500 + 50, Coins());
+		Assert.Equal(10000 - 1500 + 50, Coins);
 		Assert.Equal("BDC94", garage.currentCarId);
 		Assert.Equal("5/48", Label("collectionCountText"));
 		Assert.True(TestWorld.RunUntil(() => TestWorld.Server.Events("vehicle_unlock").Count == 1));
 		Type("click successScreen/GarageBuyCloseButton");
 
 		Buy("Offroad", "E");
-		Assert.Equal("There is no car left to buy in this tier.", Mesh("failureText"));
+		Assert.Equal("There is no car left to buy in this tier.", Text("failureText"));
 		Assert.Equal(5, Progress.cars_available().Count);
 	}
 
@@ -157,7 +150,7 @@ public class GarageTests
 		string[] names = stats.statContainer.GetComponentsInChildren<StatLineCtrl>().Select(l => l.statName.GetComponent<UILabel>().text).ToArray();
 		string[] values = stats.statContainer.GetComponentsInChildren<StatLineCtrl>().Select(l => l.statValue.GetComponent<UILabel>().text).ToArray();
 		Assert.Equal(new[] { "Time played", "Races", "Coins", "Cars" }, names);
-		Assert.Equal(new[] { "0", Coins().ToString("N0"), "4" }, values.Skip(1));
+		Assert.Equal(new[] { "0", Coins.ToString("N0"), "4" }, values.Skip(1));
 		Assert.Equal(CarResourceManager.properties(Progress.cars_available()[0]).name, Label("favoriteCarName"));
 		Assert.Equal(new[] { "Upgraded" }, stats.achievementContainer.GetComponentsInChildren<UILabel>().Select(l => l.text));
 
@@ -223,7 +216,7 @@ public class GarageTests
 		Type("click pod" + System.Array.IndexOf(Shown(), locked));
 		Type("click selectedCarBuyButton");
 		Assert.True(Progress.car_state(locked).unlocked);
-		Assert.Equal(10000 - 3000 + 50, Coins());
+		Assert.Equal(10000 - 3000 + 50, Coins);
 		Assert.True(cars.selectedCarGarageButton.activeInHierarchy && !cars.selectedCarBuyButton.activeSelf);
 
 		// the golden car only after a first place on every track

@@ -2,11 +2,10 @@
 // scan rewards and achievements (jobs 9, 11, 25), Challenges progress (job 14).
 using UnityEngine;
 using Xunit;
+using static TestWorld;
 
 public class RulesTests
 {
-	static int Coins { get { return Progress.player_state().coins; } }
-
 	static void AddCoins(int coins)
 	{
 		Progress.PlayerState player = Progress.player_state();

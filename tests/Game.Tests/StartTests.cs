@@ -3,11 +3,10 @@
 using System.Linq;
 using UnityEngine;
 using Xunit;
+using static TestWorld;
 
 public class StartTests
 {
-	static void Type(string line) { Program.Command(line); }
-
 	static string Text(GameObject go) { return go.GetComponent<TextMesh>().text; }
 
 	[Fact]

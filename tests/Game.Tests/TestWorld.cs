@@ -3,12 +3,11 @@
 using System;
 using System.IO;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using UnityEngine;
 
 static class TestWorld
 {
-	public static readonly string Repo = Path.GetFullPath(Path.Combine(Here(), "..", ".."));
+	public static readonly string Repo = Program.Repo();
 	public static Servers.Server Server;
 	static readonly int port = new Servers.Server(0).Port;
 	static readonly string resources = CopyResources();
@@ -76,14 +75,18 @@ static class TestWorld
 	}
 
 	// Runs frames until cond holds or maxSeconds of game time have passed; says whether it held.
-	public static bool RunUntil(Func<bool> cond, float maxSeconds = 10f)
+	public static bool RunUntil(Func<bool> cond, float maxSeconds = 10f) { return Program.RunUntil(cond, maxSeconds); }
+
+	// A line typed into the Player; the text an object shows; the player's coins; a keycode entered on the collect screen.
+	public static void Type(string line) { Program.Command(line); }
+	public static string Text(string name) { GameObject go = Program.Named(name); return go.GetComponent<TextMesh>()?.text ?? go.GetComponent<UILabel>().text; }
+	public static string Label(string name) { return Program.Named(name).GetComponent<UILabel>().text; }
+	public static int Coins { get { return Progress.player_state().coins; } }
+	public static void Keycode(string code)
 	{
-		for (float t = 0; t < maxSeconds; t += 1f / 30f)
-		{
-			if (cond()) return true;
-			Host.Frame(1f / 30f);
-		}
-		return cond();
+		Type("click CollectKeyCodeButton");
+		Type("type " + code);
+		Type("click CollectKeycodeOkButton");
 	}
 
 	static void Set(Type type, string field, object value)
@@ -105,6 +108,4 @@ static class TestWorld
 		File.WriteAllText(config, File.ReadAllText(config).Replace("127.0.0.1:8642", "127.0.0.1:" + port));
 		return dir;
 	}
-
-	static string Here([CallerFilePath] string file = "") { return Path.GetDirectoryName(file); }
 }

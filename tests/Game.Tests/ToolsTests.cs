@@ -5,11 +5,10 @@ using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
+using static TestWorld;
 
 public class ToolsTests
 {
-	static void Type(string line) { Program.Command(line); }
-
 	// the log lines (Debug.Log: what the analytics stand-ins and the platform's achievements service write) while act runs
 	static string[] Logged(Action act)
 	{
@@ -27,9 +26,7 @@ public class ToolsTests
 		Type("click MotdCloseButton");
 		Type("click TutorialSkip");
 		Type("click MainCollectButton");
-		Type("click CollectKeyCodeButton");
-		Type("type " + code);
-		Type("click CollectKeycodeOkButton");
+		Keycode(code);
 	}
 
 	[Fact]

@@ -3,17 +3,10 @@
 using System.Linq;
 using UnityEngine;
 using Xunit;
+using static TestWorld;
 
 public class UnlockTests
 {
-	static void Type(string line) { Program.Command(line); }
-
-	static string Text(string name) { return Program.Named(name).GetComponent<TextMesh>().text; }
-
-	static string Label(string name) { return Program.Named(name).GetComponent<UILabel>().text; }
-
-	static int Coins { get { return Progress.player_state().coins; } }
-
 	// the main menu of a new device, the tutorial skipped; logged: as a player who has an account (challenges need one)
 	static NavCtrl Menu(bool logged = false)
 	{
@@ -22,13 +15,6 @@ public class UnlockTests
 		Type("click TutorialSkip");
 		if (logged) CalvirelRegistrationSystem.ForceSetUserName("TurboRacer7");
 		return nav;
-	}
-
-	static void Keycode(string code)
-	{
-		Type("click CollectKeyCodeButton");
-		Type("type " + code);
-		Type("click CollectKeycodeOkButton");
 	}
 
 	[Fact]
