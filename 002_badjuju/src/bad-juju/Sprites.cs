@@ -182,9 +182,9 @@ namespace eltero
                 dir_forward *= hh;
                 dir_side *= hw;
                 Vector3 v00 = -dir_side + -dir_forward + center;
-                Vector3 v10 = dir_side + -dir_forward + center;
-                Vector3 v01 = -dir_side + dir_forward + center;
-                Vector3 v11 = dir_side + dir_forward + center;
+                Vector3 v10 = +dir_side + -dir_forward + center;
+                Vector3 v01 = -dir_side + +dir_forward + center;
+                Vector3 v11 = +dir_side + +dir_forward + center;
 
                 // store calculated verts
                 m_vertex_positions[sprite_vert_beg + 0] = v00;
