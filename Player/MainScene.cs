@@ -68,7 +68,8 @@ public static class MainScene
 		TracksScreenCtrl.buyCostText: ^buyOverlay/buyMainOverlay TextMesh
 		TrackPodSmallCtrl.trackTitleTextMesh: ^descriptionOverlay TextMesh, ^costOverlay TextMesh
 		TrackPodSmallCtrl.costTextMesh: ^costOverlay TextMesh
-		TrackPodSmallCtrl.stars: x3 StarCtrl
+		TrackPodSmallCtrl.stars: x3 StarCtrl SpriteRenderer
+		StarCtrl.fill: SpriteRenderer
 		GarageController.upgradeText: ^upgradeButton UILabel
 		GarageController.collectionCountText: ^garageNGUI UILabel
 		GarageController.statDurability: ^garageNGUI/DurabilityStat UILabel
@@ -133,7 +134,7 @@ public static class MainScene
 		CollectionCtrl.carView: ^selectedCar
 		CollectionCtrl.purchaseView: ^selectedCar
 		CollectionCtrl.errorView: ^selectedCar UILabel UILocalize
-		CollectionCtrl.goldenCarNotAvailErrorView: ^selectedCar
+		CollectionCtrl.goldenCarNotAvailErrorView: ^selectedCar SpriteRenderer
 		CollectionCtrl.selectedCarGarageButton: ^selectedCar/carView
 		CollectionCtrl.selectedCarRaceButton: ^selectedCar/carView
 		CollectionCtrl.selectedCarBuyButton: ^selectedCar/carView
@@ -215,11 +216,11 @@ public static class MainScene
 		TrackUnlockCtrl.playButton: UIButton
 		CoinCountCtrl.CoinCountText: TextMesh
 		TutorialCtrl.stepGotoLogin.emphasizedButtons: =TopNavRightButton
-		TutorialCtrl.stepGotoLogin.disabledButtons: =MainPlayButton, =MainGarageButton, =MainCollectButton, =MainChallengesHubButton, =MainMMButton, =MainLegalButton, =TopNavLeftButton
+		TutorialCtrl.stepGotoLogin.disabledButtons: =MainPlayButton, =MainGarageButton, =MainCollectButton, =MainChallengesHubButton, =MainMMButton, =MainLegalButton, =TopNavLeftButton, =ChallengesBanner
 		TutorialCtrl.stepGotoLogin.instructions: =TutLogin
 		TutorialCtrl.stepLogin.instructions: =TutLoginForm
 		TutorialCtrl.stepGotoPlay.emphasizedButtons: =MainPlayButton
-		TutorialCtrl.stepGotoPlay.disabledButtons: =MainGarageButton, =MainCollectButton, =MainChallengesHubButton, =MainMMButton
+		TutorialCtrl.stepGotoPlay.disabledButtons: =MainGarageButton, =MainCollectButton, =MainChallengesHubButton, =MainMMButton, =ChallengesBanner
 		TutorialCtrl.stepGotoPlay.instructions: =TutPlay
 		TutorialCtrl.stepGotoEnvironment.emphasizedButtons: =GaragePlay
 		TutorialCtrl.stepGotoEnvironment.instructions: =TutCar
@@ -228,6 +229,9 @@ public static class MainScene
 		TutorialCtrl.stepGotoTracks.instructions: =TutEnvironment
 		TutorialCtrl.stepGotoTracks.instructionsPart2: =TutMode
 		TutorialCtrl.stepGotoRaceTrack.instructions: =TutTrack
+		TutorialCtrl.stepGotoScan.emphasizedButtons: =MainCollectButton
+		TutorialCtrl.stepGotoScan.disabledButtons: =MainPlayButton, =MainGarageButton, =MainChallengesHubButton, =MainMMButton, =ChallengesBanner
+		TutorialCtrl.stepGotoScan.instructions: =TutCollect
 		TutorialCtrl.stepGotoSMSCode.emphasizedButtons: =CollectKeyCodeButton
 		TutorialCtrl.stepGotoSMSCode.disabledButtons: =CollectQrCodeButton, =CollectQrCodeHelpButton
 		TutorialCtrl.stepGotoSMSCode.instructions: =TutGoKeycode
@@ -237,7 +241,7 @@ public static class MainScene
 
 	// the tutorial's instruction texts (objects the steps turn on)
 	static readonly string[] Instructions = { "TutLogin LOGIN", "TutLoginForm LOGIN", "TutPlay MAIN_PLAY", "TutCar TUT_CHOOSE_CAR", "TutEnvironment TUT_CHOOSE_ENVIRONMENT",
-		"TutMode TUT_CHOOSE_ENVIRONMENT", "TutTrack TUT_CHOOSE_TRACK", "TutGoKeycode TUT_GO_KEYCODE", "TutKeycode TUT_KEYCODE" };
+		"TutMode TUT_CHOOSE_ENVIRONMENT", "TutTrack TUT_CHOOSE_TRACK", "TutCollect MAIN_COLLECT", "TutGoKeycode TUT_GO_KEYCODE", "TutKeycode TUT_KEYCODE" };
 
 	public static void Build()
 	{
@@ -322,6 +326,22 @@ public static class MainScene
 		for ( int i = 1; i <= 6; i++ )
 			SceneKit.Make( "challengeCompletionTick" + i, SceneKit.Under( nav.challengesScreen, "completionBarGrid" ), typeof( SpriteRenderer ), typeof( OBROZOToggleBehavior ) ).GetComponent<OBROZOToggleBehavior>().toggleName = "challengeCompletionTick" + i;
 
+		// the leaderboard's selectors: a toggle a terrain, a toggle a track (the first of each on), calling LeaderboardCtrl as NGUI's hooks do
+		LeaderboardCtrl board = nav.scoreOverlay.GetComponent<LeaderboardCtrl>();
+		foreach ( TrackResourceManager.Environment env in Enum.GetValues( typeof( TrackResourceManager.Environment ) ) )
+		{
+			UIToggle t = Toggle( "Leaderboard" + env, nav.scoreOverlay, "environments", 3, env == TrackResourceManager.Environment.City );
+			var e = env;
+			t.onChange = () => board.SetEnvironment( e, t.value );
+		}
+		foreach ( TrackResourceManager.Difficulty dif in Enum.GetValues( typeof( TrackResourceManager.Difficulty ) ) )
+			for ( int seq = 1; seq <= TrackResourceManager.track_ids( TrackResourceManager.Environment.City, dif ).Length; seq++ )
+			{
+				UIToggle t = Toggle( "Leaderboard" + dif + seq, nav.scoreOverlay, "tracks", 4, dif == TrackResourceManager.Difficulty.Easy && seq == 1 );
+				var (d, n) = ( dif, seq );
+				t.onChange = () => board.SetTrack( d, n, t.value );
+			}
+
 		nav.logoutOverlay.SetActive( false );	// the one overlay NavCtrl leaves as the scene has it
 		SceneKit.Fill( cam );
 		SceneKit.Fill( root );
@@ -342,6 +362,10 @@ public static class MainScene
 			button.AddComponent<UIButton>().onClick = () => a( selected.car_id );
 		}
 		cars.errorView.GetComponent<UILocalize>().key = "NOT_ENOUGH_COINS";
+		// the garage's drag area: across the car, wider than the buttons at the middle (a finger on it swipes the cars)
+		SceneKit.Find( "GarageCarDrag" ).GetComponent<BoxCollider2D>().size = new Vector2( 8, 3 );
+		// the legal text's area, in NGUI's pixels: the height of the whole text that a finger scrolls through
+		nav.legalOverlay.GetComponent<LegalInfoCtrl>().legalText.GetComponent<BoxCollider>().size = new Vector3( 600, 1500, 1 );
 		// the Mission Madness button's pulse while a mission is new
 		SceneKit.Find( "MainMMButton" ).AddComponent<TweenScale>();
 		SceneKit.Find( "MainMMButton" ).AddComponent<MMButtonAlert>();
@@ -397,6 +421,15 @@ public static class MainScene
 		GameObject go = SceneKit.Make( name, parent, typeof( TextMesh ), typeof( OBROZOText ) );
 		go.GetComponent<TextMesh>().font = SceneKit.DefaultFont;
 		return go;
+	}
+
+	// a toggle of a radio group at path under owner
+	static UIToggle Toggle( string name, GameObject owner, string path, int group, bool on )
+	{
+		UIToggle t = SceneKit.Make( name, SceneKit.Under( owner, path ), typeof( UIToggle ), typeof( BoxCollider ) ).GetComponent<UIToggle>();
+		t.group = group;
+		t.value = on;
+		return t;
 	}
 
 	// a car pod: the car's image (an NGUI texture), its name and the owned/locked icons

@@ -10,6 +10,7 @@ using UnityEngine;
 public static class Program
 {
 	public const float Step = 1f / 30f;
+	static Vector2 swipe;	// how far the finger on the screen has moved since it touched
 
 	// Folders (the repo's Resources and StreamingAssets unless given) and the scenes the code loads.
 	public static void Setup( string dataFolder = null, string resourcesFolder = null )
@@ -70,12 +71,11 @@ public static class Program
 			line = line.Trim();
 			if ( line == "" || line.StartsWith( "#" ) ) continue;
 			Console.WriteLine( "> " + line );
-			if ( line == "quit" || line == "exit" ) break;
 			try { if ( !Command( line ) ) continue; }
 			catch ( Exception e ) { Console.WriteLine( "  " + e.Message ); continue; }
 			Show();
 		}
-		Application.Quit();	// as the app closing: OnApplicationQuit, PlayerPrefs saved
+		if ( !Host.QuitRequested ) Command( "quit" );
 	}
 
 	// One typed command; false when there is nothing new to show.
@@ -121,6 +121,13 @@ public static class Program
 			case "touch":
 				string[] xy = rest.Split( ' ' );
 				Vector2 p = new Vector2( float.Parse( xy[0] ), float.Parse( xy[1] ) );
+				if ( Input.touchCount > 0 )
+				{	// the finger moved: Input.Touches' drag, and NGUI's drag of the scroll view on screen
+					Vector2 delta = p - Input.GetTouch( 0 ).position;
+					swipe += delta;
+					Gesture.HostDrag( delta );
+					foreach ( UIDragScrollView d in Visible<UIDragScrollView>() ) d.scrollView.MoveRelative( delta );
+				}
 				Host.SetTouches( p );
 				Host.SetMouse( p.x, p.y, true );
 				break;
@@ -128,8 +135,19 @@ public static class Program
 				Host.SetAcceleration( new Vector3( float.Parse( rest ), 0, 0 ) );
 				break;
 			case "release":
+				if ( swipe != Vector2.zero ) Gesture.HostSwipe( swipe );
+				swipe = Vector2.zero;
 				Host.SetTouches();
 				Host.SetMouse( Input.mousePosition.x, Input.mousePosition.y, false );
+				break;
+			case "quit":
+			case "exit":	// the app closed as a phone closes it: left first (the game saves), then OnApplicationQuit, PlayerPrefs saved
+				Host.Pause( true );
+				Application.Quit();
+				return false;
+			case "home":	// the phone's home button, then back to the app
+				Host.Pause( true );
+				Host.Pause( false );
 				break;
 			case "scan":
 				if ( !EasyCodeScanner.HostAnswer( rest ) ) Console.WriteLine( "  (no scanner open)" );
@@ -141,7 +159,7 @@ public static class Program
 				return true;
 			case "help":
 				Console.WriteLine( "  click <name|path>  call <object> <method> [arg]  type [field|n] <text>  key <KeyCode>\n" +
-				                   "  touch <x> <y>  release  tilt <x>  scan <text>  wait <seconds>  show  quit" );
+				                   "  touch <x> <y> (again: the finger moves)  release  tilt <x>  scan <text>  home  wait <seconds>  show  quit" );
 				return false;
 			default:
 				Console.WriteLine( "  unknown command (help lists them)" );
@@ -210,7 +228,6 @@ public static class Program
 			{
 				var items = new List<string>();
 				Describe( part, items );
-				if ( items.Count > 60 ) items = items.Take( 60 ).Append( "... " + ( items.Count - 60 ) + " more" ).ToList();
 				if ( items.Count > 0 ) o.Append( "  " + part.name + ": " + string.Join( "  ", items ) + "\n" );
 			}
 		if ( eltero.PopupMgr.PopupIsShowing ) o.Append( "  popup: " + eltero.PopupMgr.Title + " - " + eltero.PopupMgr.Text + "\n" );
@@ -242,6 +259,10 @@ public static class Program
 		if ( t != null && t.text != "" && t.GetComponent<Renderer>().enabled ) items.Add( g.name + " \"" + Plain( t.text ) + "\"" );
 		if ( l != null && l.enabled && l.text != "" ) items.Add( g.name + " \"" + Plain( l.text ) + "\"" );
 		if ( i != null ) items.Add( g.name + " <" + i.value + ">" );
+		SpriteRenderer s = g.GetComponent<SpriteRenderer>();	// a picture, by the sprite or texture it shows where that has a name
+		UITexture x = g.GetComponent<UITexture>();
+		string picture = s != null && s.enabled && s.color.a > 0 ? ( s.sprite != null ? s.sprite.name : "" ) : x != null && x.enabled ? ( x.mainTexture != null ? x.mainTexture.name : "" ) : null;
+		if ( b == null && u == null && t == null && picture != null ) items.Add( "(" + g.name + ( picture != "" ? ": " + picture : "" ) + ")" );
 		foreach ( GameObject child in Children( g ) ) Describe( child, items );
 	}
 

@@ -163,7 +163,7 @@ public static class SceneKit
 
 	static void Resolve( string spec, string name, Type t, GameObject owner, int depth, Action<object> set )
 	{
-		if ( !typeof( Component ).IsAssignableFrom( t ) && t != typeof( GameObject ) ) { set( Asset( t, spec.Trim() ) ); return; }
+		if ( !typeof( Component ).IsAssignableFrom( t ) && t != typeof( GameObject ) ) { set( Asset( t, spec.Trim(), name ) ); return; }
 		GameObject go = null, parent = owner;
 		bool inactive = false;
 		var add = new List<Type>();
@@ -188,10 +188,10 @@ public static class SceneKit
 		if ( made ) Fill( go, depth - 1 );
 	}
 
-	// the plain assets a scene refers to (a text asset: the Resources file the spec names)
-	static object Asset( Type t, string name )
+	// the plain assets a scene refers to (a text asset: the Resources file the spec names; a sprite: named after its field)
+	static object Asset( Type t, string name, string field )
 	{
-		if ( t == typeof( Sprite ) ) return Sprite.Create( new Texture2D( 64, 64 ), new Rect( 0, 0, 64, 64 ), new Vector2( 0.5f, 0.5f ) );
+		if ( t == typeof( Sprite ) ) { Sprite sprite = Sprite.Create( new Texture2D( 64, 64 ), new Rect( 0, 0, 64, 64 ), new Vector2( 0.5f, 0.5f ) ); sprite.name = field; return sprite; }
 		if ( t == typeof( Material ) ) return new Material( Shader.Find( "Sprites/Default" ) );
 		if ( t == typeof( Texture2D ) ) return new Texture2D( 64, 64 );
 		if ( t == typeof( Font ) ) return DefaultFont;

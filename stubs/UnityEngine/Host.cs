@@ -33,6 +33,7 @@ namespace UnityEngine
         static readonly Dictionary<(Type, string), MethodInfo[]> methodCache = new Dictionary<(Type, string), MethodInfo[]>();
         static float fixedAccumulator;
         static GameObject mouseTarget;
+        static bool mouseHeld;
 
         internal class Invocation { public MonoBehaviour owner; public string method; public float due, rate; }
 
@@ -127,7 +128,7 @@ namespace UnityEngine
         {
             foreach (GameObject go in objects.ToArray()) if (go.transform.parent == null) DestroyNow(go);
             objects.Clear(); behaviours.Clear(); coroutines.Clear(); invokes.Clear(); destroyQueue.Clear(); pending.Clear();
-            suspend = 0; pendingLevel = null; QuitRequested = false; fixedAccumulator = 0; mouseTarget = null;
+            suspend = 0; pendingLevel = null; QuitRequested = false; fixedAccumulator = 0; mouseTarget = null; mouseHeld = false;
             Application.loadedLevelName = "";
             Time.Reset(); Input.Reset(); PlayerPrefs.Reset(); SystemInfo.Reset(); Resources.Reset();
             Screen.width = 1024; Screen.height = 768;
@@ -135,10 +136,23 @@ namespace UnityEngine
 
         // ---- input fed by the host; key and button changes reach the scripts one change per key per frame ----
         public static void SetKey(KeyCode key, bool down) { Input.Queue(key, down); }
+        // A press finds its object as Unity does: the nearest 2D collider under the point, seen by the main camera.
         public static void SetMouse(float x, float y, bool button)
         {
+            bool press = button && !mouseHeld;
+            mouseHeld = button;
             Input.mousePosition = new Vector3(x, y, 0);
             Input.Queue(KeyCode.Mouse0, button);
+            if (press && mouseTarget == null && Camera.main != null)
+            {
+                Vector3 p = Camera.main.ScreenToWorldPoint(Input.mousePosition);
+                foreach (Collider2D c in Object.FindObjectsOfType<Collider2D>())
+                {
+                    Bounds b = c.bounds;
+                    if (c.enabled && p.x >= b.min.x && p.x <= b.max.x && p.y >= b.min.y && p.y <= b.max.y && (mouseTarget == null || c.transform.position.z < mouseTarget.transform.position.z)) mouseTarget = c.gameObject;
+                }
+                SendMouse("OnMouseDown");
+            }
             if (!button && mouseTarget != null) { SendMouse("OnMouseUp"); SendMouse("OnMouseUpAsButton"); SendMouse("OnMouseExit"); mouseTarget = null; }
         }
         // Mouse button down on an object: OnMouseDown now, OnMouseDrag each frame until SetMouse(.., false) releases it.
@@ -153,6 +167,15 @@ namespace UnityEngine
         // Fingers on the screen (fingerId = index); phases are worked out frame to frame. No arguments: all lifted.
         public static void SetTouches(params Vector2[] positions) { Input.wanted = positions; }
         public static void SetAcceleration(Vector3 acceleration) { Input.acceleration = acceleration; }
+        // The app sent to the background (true), as a phone's home button does, or brought back (false).
+        public static void Pause(bool paused)
+        {
+            foreach (MonoBehaviour b in behaviours.ToArray())
+            {
+                MethodInfo m = b.live ? FindMethod(b.GetType(), "OnApplicationPause", true, paused) : null;
+                if (m != null) Invoke(b, m, paused);
+            }
+        }
         public static void SetScreen(int width, int height) { Screen.width = width; Screen.height = height; }
 
         static void SendMouse(string message) { if (mouseTarget != null) Send(mouseTarget, message, null, false, SendMessageOptions.DontRequireReceiver, 0); }

@@ -210,7 +210,7 @@ public class AccountTests
 	}
 
 	[Fact]
-	public void TutorialStepsFollowThePlayerAndItsEndIsKeptAcrossARestart()
+	public void TutorialFollowedStepByStepReachesItsEndAndStaysDoneAfterARestart()
 	{
 		NavCtrl nav = TestWorld.StartGame();
 		Type("click MotdCloseButton");
@@ -222,7 +222,9 @@ public class AccountTests
 		Type("click AccountClose");
 		Assert.Equal(TutorialCtrl.Steps.GotoPlay, TutorialCtrl.currentStep);
 		Type("click MainCollectButton");
+		Type("click ChallengesBanner");
 		Assert.Equal("main", nav.CurrentScreen());
+		Assert.False(nav.parentalOverlay.activeSelf);
 		Type("click MainPlayButton");
 		Assert.True(TestWorld.RunUntil(() => TutorialCtrl.currentStep == TutorialCtrl.Steps.GotoEnvironment));
 		Type("click GaragePlay");
@@ -230,8 +232,25 @@ public class AccountTests
 		Type("click EnvPodRaceFullButton");
 		Assert.Equal("environment", nav.CurrentScreen());
 
-		// skipped, and still done after a restart on the same device
-		Type("click TutorialSkip");
+		// the tutorial's race, left by the pause menu; then the car code it asks for ends it
+		Type("click EnvPodCityFullButton");
+		Type("click EnvPodCitySoloButton");
+		Type("click trackPodSmallPrefab(Clone)");
+		Type("click playButton");
+		Type("click controlsArrowsButton");
+		Type("click playButton");
+		Assert.True(TestWorld.RunUntil(() => Application.loadedLevelName == "track"));
+		Type("wait 4");
+		Type("click pause_button");
+		Type("click quit_button");
+		nav = NavCtrl.Get();
+		Assert.Equal(TutorialCtrl.Steps.GotoScan, TutorialCtrl.currentStep);
+		Type("click MainCollectButton");
+		Assert.Equal(TutorialCtrl.Steps.GotoSMSCode, TutorialCtrl.currentStep);
+		Keycode("bff43");
+		Assert.Equal(TutorialCtrl.Steps.Done, TutorialCtrl.currentStep);
+
+		// still done after a restart on the same device
 		nav = Relaunch(true);
 		Assert.Equal(TutorialCtrl.Steps.Done, TutorialCtrl.currentStep);
 		Assert.False(nav.tutorialCtrl.activeSelf);

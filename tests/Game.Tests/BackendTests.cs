@@ -17,7 +17,7 @@ public class BackendTests
 		RewardsLogic.car_purchased("BFD26");
 		TestWorld.RunUntil(() => false, 1f);
 		Assert.False(GoopManager.instance.has_session);
-		GameObject.Find("GoopDriver").SendMessage("OnApplicationPause", true);
+		TestWorld.Type("home");
 
 		// the program again on the same device, the server up: session, then the queued events go out
 		TestWorld.StartServer();

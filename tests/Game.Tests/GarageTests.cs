@@ -34,9 +34,9 @@ public class GarageTests
 		Assert.Contains(second, Progress.cars_available());
 		Assert.Equal(second, GarageController.LoadCurrentCarId());
 		Type("wait 1");
-		Host.Press(Program.Named("GarageCarDrag"));
-		Gesture.HostSwipe(new Vector2(-1, 0));
-		Host.SetMouse(0, 0, false);
+		Type("touch 850 384"); // a finger on the car, dragged right to left
+		Type("touch 300 384");
+		Type("release");
 		Assert.Equal(first, garage.currentCarId);
 
 		// one step of speed: refused without coins, paid with them (less the "upgraded" achievement's 50)
@@ -178,8 +178,9 @@ public class GarageTests
 		Assert.Equal("1.", line.rankText.GetComponent<UILabel>().text);
 		Assert.Equal("00:42:50", line.timeText.GetComponent<UILabel>().text);
 
-		// another track (its toggle's hook): no times there
-		board.SetTrack(TrackResourceManager.Difficulty.Medium, 1, true);
+		// another terrain and track by their toggles: no times there
+		Type("click LeaderboardRace");
+		Type("click LeaderboardMedium1");
 		Assert.True(TestWorld.RunUntil(() => !board.spinner.activeSelf));
 		Assert.Empty(board.leaderboardLineContainer.GetComponentsInChildren<LeaderboardLine>());
 	}

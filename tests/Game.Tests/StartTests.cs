@@ -97,4 +97,19 @@ public class StartTests
 		}
 		Assert.Equal("main", nav.CurrentScreen());
 	}
+
+	[Fact]
+	public void ProgressEarnedJustBeforeTheAppIsClosedIsThereAtTheNextStart()
+	{
+		TestWorld.StartGame();
+		Type("click MotdCloseButton");
+		Type("click TutorialSkip");
+		Type("click MainCollectButton");
+		Keycode("bff43");
+		int coins = Coins;
+		Type("quit");
+		TestWorld.Restart(keepData: true);
+		Assert.True(Progress.car_state("BFF43").unlocked);
+		Assert.Equal(coins, Coins);
+	}
 }
