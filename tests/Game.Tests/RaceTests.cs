@@ -86,6 +86,8 @@ public class RaceTests
 		Assert.InRange(results.track_time, 5f, 60f);
 		Assert.Equal(new[] { 3, 2, 1, 0 }[results.place - 1], results.stars);
 		Assert.Equal(new[] { 1000, 500, 250, 100 }[results.place - 1], results.coins);
+		if (results.place == 1) Assert.Contains("You unlocked Raceway Easy-2!", Texts());
+		TestWorld.RunUntil(() => false, 6f);	// a win's track-unlock page closes itself, the results follow
 		string[] texts = Texts();
 		Assert.Contains(new[] { "1st", "2nd", "3rd", "4th" }[results.place - 1], texts);
 		float t = results.track_time;
@@ -145,6 +147,17 @@ public class RaceTests
 		Assert.Equal("main", Application.loadedLevelName);
 		Assert.Equal("garage", NavCtrl.startScreen);
 		Assert.Equal(1f, Time.timeScale);
+	}
+
+	[Fact]
+	public void ACarDrivenAlongTheTrackOverTheRampJumps()
+	{
+		Setup();
+		GameManager game = Load();
+		CarsManager cars = game.GetComponent<CarsManager>();
+		Assert.True(TestWorld.RunUntil(() => game.game_state == GameManager.GameState.Playing));
+		Assert.True(Drive(game, () => cars.car_state(0).isJump));
+		Assert.True(Progress.achievement_unlocked("air_time"));
 	}
 
 	[Fact]

@@ -124,6 +124,18 @@ public class RulesTests
 	}
 
 	[Fact]
+	public void AFirstPlaceInASoloRaceUnlocksTheNextTrackOfItsEnvironment()
+	{
+		TestWorld.Start(withServer: true);
+		TestWorld.Boot();
+		track.Config.set_for_competition("city_easy_001");
+		Race("city_easy_001", "BDD15", track.Config.Mode.competition, 2, 2);
+		Assert.False(Progress.track_state("city_easy_002").unlocked);
+		Race("city_easy_001", "BDD15", track.Config.Mode.competition, 3, 1);
+		Assert.True(Progress.track_state("city_easy_002").unlocked);
+	}
+
+	[Fact]
 	public void ScansPayAchievementsOnceAndEveryThirdScanOfASeriesUnlocksATrack()
 	{
 		TestWorld.Start(withServer: true);

@@ -77,7 +77,7 @@ namespace eltero
             float y = Vector2.Dot(d, up) / (height * 0.5f);
             if (Mathf.Abs(y) >= Mathf.Abs(x))
             {
-                return y >= 0.0f ? RectEdge.TOP : RectEdge.BOTTOM;
+                return y >= 0.0f ? RectEdge.BOTTOM : RectEdge.TOP;
             }
             return x >= 0.0f ? RectEdge.RIGHT : RectEdge.LEFT;
         }

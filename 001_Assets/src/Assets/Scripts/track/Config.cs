@@ -7,7 +7,7 @@ namespace track
 		// Whether to load competition or ghost mode data.
 		public enum Mode
 		{
-			competition, ghost, @event
+			competition, ghost
 		};
 
 		public static string player_car {

@@ -395,7 +395,7 @@ public class RewardsLogic
 		}
 		
 		// Track Unlocking on first in the event
-		if(mode == track.Config.Mode.@event && placement == 1)
+		if(mode == track.Config.Mode.competition && placement == 1)
 		{
 			string next_track = TrackResourceManager.next_environment_track_id(track.Config.track);
 			if(next_track != null)
