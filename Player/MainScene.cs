@@ -146,6 +146,9 @@ public static class MainScene
 		DropDownMenu.optionalDefaultHeader: -
 		ChallengesCtrl.carRewardOverlay: ! CarRewardCtrl
 		ChallengesCtrl.challengeImageSprites: x8 sprite
+		ChallengesCtrl.challengeTick: SpriteRenderer
+		OBROZOToggleBehavior.onSprite: sprite
+		OBROZOToggleBehavior.offSprite: sprite
 		FastFourChallengeCtrl.carRewardCtrl: ! CarRewardCtrl
 		FastFourChallengeCtrl.Buttons: =FastFourBFV67, =FastFourCGN47, =FastFourBFV68, =FastFourBFV69
 		FastFourChallengeCtrlButton.Cover: SpriteRenderer
