@@ -101,7 +101,7 @@ public class RaceTests
 		Assert.Equal(1, Progress.car_state("BDD15").stats.total_races);
 		Assert.True(Click("button_next"));
 		Assert.Equal("main", Application.loadedLevelName);
-		Assert.Equal("garage", NavCtrl.startScreen);
+		Assert.Equal("challenges", NavCtrl.startScreen); // the race under 100 s completed the time challenge on this track
 		Assert.True(Received("end_of_level", 1));
 		var payload = TestWorld.Server.Events("end_of_level")[0]["payload"];
 		Assert.Equal(results.place, (int)payload["place"]);

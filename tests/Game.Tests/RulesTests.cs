@@ -141,7 +141,7 @@ public class RulesTests
 		Assert.False(Progress.track_state("city_easy_003").unlocked);
 		Scan("BDC79"); // a hidden treasure
 		Assert.True(Progress.track_state("city_easy_003").unlocked);
-		Assert.Equal(before + 150 + 250, Coins);
+		Assert.Equal(before + 150 + 250 + 1000, Coins); // and the scan challenge of 3 cars
 		Assert.True(TestWorld.RunUntil(() => TestWorld.Server.Events("achievement").Count == 4));
 	}
 
@@ -162,7 +162,9 @@ public class RulesTests
 		Assert.Equal(new[] { 1, 2 }, challenges.Completions());
 		Assert.Equal(500 + 1000, Coins);
 
-		PlayerPrefs.SetString("active_challenges", "6");
+		Progress.flush(); // kept on the device as the app keeps it; then a start online:
+		TestWorld.StartServer();
+		TestWorld.Boot(); // the shipped title settings make all six active
 		challenges.TrackEnded("raceway_easy_001", 2, 101); // too slow
 		Assert.Equal(2, challenges.Completions().Count);
 		challenges.TrackEnded("raceway_easy_001", 2, 80);
