@@ -27,25 +27,40 @@ namespace UnityEngine
         public WWW(string url, byte[] postData) : this(url, postData, null, null) { }
         public WWW(string url, byte[] postData, Dictionary<string, string> headers) : this(url, postData, headers, null) { }
         public WWW(string url, WWWForm form) : this(url, form.data, form.headers, null) { }
-        WWW(string url, byte[] postData, Dictionary<string, string> headers, string cacheFile)
+        WWW(string url, byte[] postData, Dictionary<string, string> headers, string cacheFile, uint crc = 0)
         {
             this.url = url;
-            task = Task.Run(() => Fetch(postData, headers, cacheFile));
+            task = Task.Run(() => Fetch(postData, headers, cacheFile, crc));
             lock (inflight) inflight.Add(task);
         }
 
-        // A download kept in the cache under (url, version, crc); the crc is not checked against the content.
+        // A download kept in the cache under (url, version); a crc other than 0 is checked against the cached copy (downloaded again if it differs).
         public static WWW LoadFromCacheOrDownload(string url, int version, uint crc = 0)
         {
             string key = Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(url)));
-            return new WWW(url, null, null, Path.Combine(Caching.Folder, key + "_" + version + "_" + crc));
+            return new WWW(url, null, null, Path.Combine(Caching.Folder, key + "_" + version), crc);
         }
 
-        async Task Fetch(byte[] postData, Dictionary<string, string> headers, string cacheFile)
+        static uint Crc32(byte[] data)
+        {
+            uint c = 0xFFFFFFFF;
+            foreach (byte b in data)
+            {
+                c ^= b;
+                for (int k = 0; k < 8; k++) c = (c & 1) != 0 ? (c >> 1) ^ 0xEDB88320 : c >> 1;
+            }
+            return ~c;
+        }
+
+        async Task Fetch(byte[] postData, Dictionary<string, string> headers, string cacheFile, uint crc)
         {
             try
             {
-                if (cacheFile != null && File.Exists(cacheFile)) { m_bytes = File.ReadAllBytes(cacheFile); return; }
+                if (cacheFile != null && File.Exists(cacheFile))
+                {
+                    m_bytes = File.ReadAllBytes(cacheFile);
+                    if (crc == 0 || Crc32(m_bytes) == crc) return;
+                }
                 var uri = new Uri(url);
                 if (uri.IsFile) m_bytes = File.ReadAllBytes(uri.LocalPath);
                 else

@@ -35,18 +35,6 @@ public class AccountTests
 		Type("type formRegisterSecretA bumblebee");
 	}
 
-	// the program started again on a new device (keepData false) or the same one, the server left as it is
-	static NavCtrl Relaunch(bool keepData)
-	{
-		TestWorld.Restart(keepData);
-		TutorialCtrl.currentStep = TutorialCtrl.Steps.Unset;
-		Program.Setup(Host.DataFolder, Host.ResourcesFolder);
-		Host.LoadScene("bumper");
-		Assert.True(TestWorld.RunUntil(() => Application.loadedLevelName == "main", 30f));
-		TestWorld.RunUntil(() => false, 1f);
-		return NavCtrl.Get();
-	}
-
 	[Fact]
 	public void SettingsMuteChooseControlsSwitchLanguageAndResetProgress()
 	{

@@ -77,6 +77,18 @@ public class BackendTests
 	}
 
 	[Fact]
+	public void AStartWithTheServerDownShowsTheCarsOfTheLastStartOnline()
+	{
+		TestWorld.StartGame();
+		TestWorld.StopServer();
+		NavCtrl nav = TestWorld.Relaunch(keepData: true);
+		TestWorld.Type("click TutorialSkip");
+		TestWorld.Type("click MainPlayButton");
+		Assert.Equal("garage", nav.CurrentScreen());
+		Assert.Contains(nav.garageScreen.GetComponent<GarageController>().currentCarId, Progress.cars_available());
+	}
+
+	[Fact]
 	public void ChildAccountRegistersThenLogsInAndAWrongPasswordIsRefused()
 	{
 		TestWorld.Start(withServer: true);

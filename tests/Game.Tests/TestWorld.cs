@@ -31,6 +31,7 @@ static class TestWorld
 		Set(typeof(eltero.Config), "s_root", null);
 		Set(typeof(eltero.GoopRequest), "s_num_requests", 0);
 		Set(typeof(eltero.AchievementsMgr), "s_instance", null);
+		CarResourceManager.setup_cars_from_json("[]");
 		foreach (FieldInfo flag in typeof(Loader).GetFields(BindingFlags.NonPublic | BindingFlags.Static)) if (flag.FieldType == typeof(bool)) flag.SetValue(null, false);
 		Set(typeof(GoopManager), "m_instance", Activator.CreateInstance(typeof(GoopManager), true));
 		foreach (FieldInfo alerts in typeof(RewardsLogic).GetFields(BindingFlags.NonPublic | BindingFlags.Static)) if (alerts.FieldType.Name.StartsWith("Queue")) alerts.FieldType.GetMethod("Clear").Invoke(alerts.GetValue(null), null);
@@ -56,7 +57,15 @@ static class TestWorld
 	// The program's start on a new device, as the Player joins it: its scenes, the bumper first, frames until the main menu.
 	public static NavCtrl StartGame()
 	{
-		Start(withServer: true);
+		StopServer();
+		StartServer();
+		return Relaunch(false);
+	}
+
+	// The program started again on a new device (keepData false) or the same one, the server left as it is.
+	public static NavCtrl Relaunch(bool keepData)
+	{
+		Restart(keepData);
 		// the menus' statics as at a process start (a race before may have set them)
 		TutorialCtrl.currentStep = TutorialCtrl.Steps.Unset;
 		NavCtrl.startScreen = string.Empty;
