@@ -174,6 +174,7 @@ public static class Program
 	{
 		int nth = 1, hash = name.LastIndexOf( '#' );
 		if ( hash > 0 && int.TryParse( name.Substring( hash + 1 ), out nth ) ) name = name.Substring( 0, hash );
+		else nth = 1;
 		var found = All().Where( g => g.activeInHierarchy && ( g.name == name || PathOf( g ).EndsWith( "/" + name ) ) ).ToList();
 		if ( found.Count == 0 ) found = All().Where( g => Clickable( g ) && Texts( g ).Contains( name ) ).ToList();	// a button by its text
 		if ( found.Count > 1 && complain && hash < 0 ) Console.WriteLine( "  (" + found.Count + " objects named " + name + "; taking the first, or say " + name + "#2 ...)" );
