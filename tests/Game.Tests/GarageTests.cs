@@ -1,5 +1,6 @@
 // The garage (jobs 3-7: cycle, upgrades, buying by tier, stats and achievements, leaderboard) and the car collection
 // (job 8), in the Player's main scene, driven by its typed input, against the server stand-in in-process.
+using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -229,5 +230,42 @@ public class GarageTests
 		Type("click selectedCarGarageButton");
 		Assert.Equal("garage", nav.CurrentScreen());
 		Assert.Equal(locked, nav.garageScreen.GetComponent<GarageController>().currentCarId);
+	}
+
+	[Fact]
+	public void CollectionSortsCarsWithoutAColourMakeStyleOrYearLastAndItsMenuRefillsInOneFrame()
+	{
+		NavCtrl nav = TestWorld.StartGame();
+		// a catalogue where every third car has no colour, make, style or release year
+		var data = Newtonsoft.Json.Linq.JArray.Parse(File.ReadAllText(Path.Combine(TestWorld.Repo, "stubs", "Servers", "content", "standalonelinux.car_data.assetbundle", "car_data.json")));
+		for (int i = 0; i < data.Count; i += 3)
+		{
+			foreach (string field in new[] { "color", "make", "style" }) data[i]["properties"][field] = "";
+			data[i]["properties"]["release"] = 0;
+		}
+		CarResourceManager.setup_cars_from_json(data.ToString());
+		Type("click MotdCloseButton");
+		Type("click TutorialSkip");
+		Type("click MainGarageButton");
+		CollectionCtrl cars = nav.carsScreen.GetComponent<CollectionCtrl>();
+		foreach (var (sort, value) in new (string, System.Func<CarResourceManager.Properties, string>)[] { ("color", p => p.color),
+			("make", p => p.make), ("style", p => p.style), ("newest", p => p.release == 0 ? "" : p.release.ToString()) })
+		{
+			Type("click sortFiltersDropdownToggle");
+			Type("click " + sort);
+			var shown = new System.Collections.Generic.List<string>();
+			for (int page = 0; page * 8 < CarResourceManager.car_ids_not_excluded.Length; page++, Type("click pageNext"))
+				shown.AddRange(cars.grids.SelectMany(g => g.GetComponentsInChildren<CollectionCarPodSmallCtrl>()).Select(p => p.car_id));
+			var props = CarResourceManager.car_ids_not_excluded.ToDictionary(id => id, CarResourceManager.properties);
+			Assert.Equal(props.Keys.OrderBy(id => value(props[id]) == "").ThenBy(id => value(props[id]), System.StringComparer.CurrentCulture)
+				.ThenBy(id => props[id].name, System.StringComparer.CurrentCulture), shown);
+		}
+
+		// its mini-collection menu filled again and chosen from in the same frame, as a script may: the new items only
+		DropDownMenu menu = cars.miniCollectionFiltersDropdown;
+		menu.Populate(new[] { new DropDownMenu.ItemDesc { id = "HW Racing", labelToken = "HW Racing" }, new DropDownMenu.ItemDesc { id = "HW City", labelToken = "HW City" } });
+		menu.Select(0);
+		Assert.Equal(2, menu.Count);
+		Assert.Equal("HW Racing", menu.Selection);
 	}
 }

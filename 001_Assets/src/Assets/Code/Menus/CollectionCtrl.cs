@@ -267,26 +267,30 @@ public class CollectionCtrl : MonoBehaviour
 			int result;
 			switch (filter) {
 			case CarFilters.Color:
-				if (cars[y].color.Trim() == string.Empty) {
-					return -1;
+				if (cars[x].color.Trim() == string.Empty || cars[y].color.Trim() == string.Empty) {
+					result = (cars[x].color.Trim() == string.Empty).CompareTo(cars[y].color.Trim() == string.Empty);
+					break;
 				}
 				result = cars [x].color.CompareTo (cars [y].color);
 				break;
 			case CarFilters.Make:
-				if (cars[y].make.Trim() == string.Empty) {
-					return -1;
+				if (cars[x].make.Trim() == string.Empty || cars[y].make.Trim() == string.Empty) {
+					result = (cars[x].make.Trim() == string.Empty).CompareTo(cars[y].make.Trim() == string.Empty);
+					break;
 				}
 				result = cars [x].make.CompareTo (cars [y].make);
 				break;
 			case CarFilters.Newest:
-				if (cars[y].release == 0) {
-					return -1;
+				if (cars[x].release == 0 || cars[y].release == 0) {
+					result = (cars[x].release == 0).CompareTo(cars[y].release == 0);
+					break;
 				}
 				result = cars [x].release.CompareTo (cars [y].release);
 				break;
 			case CarFilters.Style:
-				if (cars[y].style.Trim() == string.Empty) {
-					return -1;
+				if (cars[x].style.Trim() == string.Empty || cars[y].style.Trim() == string.Empty) {
+					result = (cars[x].style.Trim() == string.Empty).CompareTo(cars[y].style.Trim() == string.Empty);
+					break;
 				}
                     result = cars[x].style.CompareTo(cars[y].style);
 				break;

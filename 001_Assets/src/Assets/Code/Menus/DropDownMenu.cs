@@ -78,6 +78,7 @@ public class DropDownMenu : MonoBehaviour {
         for (var i = 0; i < items.transform.childCount; i++) {
             Destroy(items.transform.GetChild(i).gameObject);
         }
+        items.transform.DetachChildren();
 
 		dropDownMenuItems = new DropDownMenuItem[0];
     }
