@@ -1,5 +1,6 @@
 // Issue 6: the start (job 1) and the menu navigation (job 2), in the scenes the Player builds and registers,
 // driven by the Player's own typed input, against the server stand-in in-process.
+using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -40,6 +41,16 @@ public class StartTests
 		Assert.Equal("main", nav.CurrentScreen());
 		Assert.False(nav.mainScreen.GetComponent<MainScreenCtrl>().motd.activeSelf);
 		Assert.Single(TestWorld.Server.Events("boot_event"));
+
+		// a later start when the title settings hold no message for the language: no empty popup, the last message kept
+		string servers = Path.Combine(TestWorld.Repo, "stubs", "Servers"), folder = Directory.CreateTempSubdirectory("hw-servers-").FullName;
+		File.WriteAllLines(Path.Combine(folder, "title_settings.json"), File.ReadAllLines(Path.Combine(servers, "title_settings.json")).Where(line => !line.Contains("\"motd_eng\"")));
+		Directory.CreateSymbolicLink(Path.Combine(folder, "content"), Path.Combine(servers, "content"));
+		TestWorld.StopServer();
+		TestWorld.StartServer(folder);
+		nav = TestWorld.Relaunch(true);
+		Assert.False(nav.mainScreen.GetComponent<MainScreenCtrl>().motd.activeSelf);
+		Assert.StartsWith("Welcome back", eltero.UserData.GetString("lastMotd"));
 	}
 
 	[Fact]

@@ -38,10 +38,10 @@ static class TestWorld
 		Progress.Initialize();
 	}
 
-	// On the same port each time, so the config copy stays right.
-	public static void StartServer()
+	// On the same port each time, so the config copy stays right; folder: its title settings and content (default: the stand-in's).
+	public static void StartServer(string folder = null)
 	{
-		Server = new Servers.Server(port, Path.Combine(Repo, "stubs", "Servers")).Start();
+		Server = new Servers.Server(port, folder ?? Path.Combine(Repo, "stubs", "Servers")).Start();
 	}
 
 	// Loader's boot, as the first scene starts it; the menu scene it loads is empty here.

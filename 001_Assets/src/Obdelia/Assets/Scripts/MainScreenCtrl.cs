@@ -80,7 +80,7 @@ public class MainScreenCtrl : OBROZOController {
 			var motdText = GoopManager.instance.get_title_setting_str(key,string.Empty);
 
 			var lastShownMotd = eltero.UserData.GetString("lastMotd");
-			if(motdText != null && motdText != lastShownMotd) {
+			if(!string.IsNullOrEmpty(motdText) && motdText != lastShownMotd) {
 				motd.SetActive(true);
 				motdContent.GetComponent<UILabel>().text =  motdText;
 				eltero.UserData.SetString("lastMotd", motdText);
