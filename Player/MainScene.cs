@@ -172,6 +172,7 @@ public static class MainScene
 		SettingsCtrl.controlsWheelLeftButton: ^controlsScreen UIToggle UIButton BoxCollider OBROZOButtonBehavior
 		SettingsCtrl.controlsWheelRightButton: ^controlsScreen UIToggle UIButton BoxCollider OBROZOButtonBehavior
 		SettingsCtrl.controlsArrowsButton: ^controlsScreen UIToggle UIButton BoxCollider OBROZOButtonBehavior
+		SettingsCtrl.closeButton: ^controlsScreen
 		SettingsCtrl.playButton: ! ^controlsScreen
 		SettingsCtrl.langGrid: ^languageScreen UIGrid
 		SettingsCtrl.languageScreen: SettingsLanguageScreen

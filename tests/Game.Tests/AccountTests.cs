@@ -43,11 +43,25 @@ public class AccountTests
 		{
 			Type("click MotdCloseButton");
 			Type("click TutorialSkip");
+			// the controls asked before a first race, left by the back key; from the settings later they close, not play
+			Type("click MainPlayButton");
+			Type("click GaragePlay");
+			Type("click EnvPodCityFullButton");
+			Type("click EnvPodCitySoloButton");
+			Type("click trackPodSmallPrefab(Clone)");
+			Assert.True(nav.settingsOverlay.activeSelf);
+			Type("key Escape");
+			Type("click TopNavLeftButton");
+			Type("click TopNavLeftButton");
+			Assert.Equal("main", nav.CurrentScreen());
+
 			Type("click TopNavLeftButton");
 			Assert.True(nav.settingsOverlay.activeSelf);
 			Type("click audioButton");
 			Assert.True(eltero.UserData.GetBoolean("Muted"));
 			Type("click ControlsButton");
+			SettingsCtrl settings = nav.settingsOverlay.GetComponent<SettingsCtrl>();
+			Assert.True(settings.closeButton.activeInHierarchy && !settings.playButton.activeSelf);
 			Type("click controlsWheelRightButton");
 			Assert.Equal("WheelRight", eltero.UserData.GetString("GameControls"));
 			Type("click controlsScreen/closeButton");

@@ -114,6 +114,8 @@ public class SettingsCtrl : MonoBehaviour
 
 	public void GoControls()
 	{
+		closeButton.SetActive(true);
+		playButton.SetActive(false);
 		Go("controls");
 	}
 
