@@ -139,7 +139,7 @@ public class LegaleseText : MonoBehaviour
     static Paragraph[] getParagraphs(string text, int maxCharsPerLine)
     {
         var paragraphs = new List<Paragraph>();
-        string[] lines = text.Split(new char[] { '\n', '\r' });
+        string[] lines = text.Replace("\r\n", "\n").Split(new char[] { '\n', '\r' });
 
         foreach (string line in lines)
         {
@@ -306,6 +306,7 @@ public class LegaleseText : MonoBehaviour
         int i = 0;
         for (int k = 0; k < text.Length; k++)
         {
+            i = Math.Max(i, k);
             NGUIText.ParseSymbol(text, ref i);
             char c = text[k];
 

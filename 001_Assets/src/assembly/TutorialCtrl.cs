@@ -310,7 +310,10 @@ public class TutorialCtrl : MonoBehaviour
     foreach( TweenScale tween in tweenedList )
     {
       if ( tween != null )
+      {
+        tween.transform.localScale = tween.from;
         Destroy( tween );
+      }
     }
     tweenedList.Clear();
   }

@@ -33,6 +33,7 @@ public class OBROZODraggable : MonoBehaviour
 
     void OnDisable() {
         Gesture.onDraggingE -= Dragging;
+        CancelInvoke( "EstablishBounds" );
     }
 
     void Update() {

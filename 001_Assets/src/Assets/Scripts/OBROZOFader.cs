@@ -9,7 +9,7 @@ public class OBROZOFader : MonoBehaviour
 
     void OnEnable() {
         this.gameObject.renderer.material.color = new Color( 1f, 1f, 1f, 1f );
-        tweenId = LeanTween.alpha( gameObject, 0.5f, 0.7f ).setEase( LeanTweenType.easeInQuad ).setLoopPingPong().id;
+        tweenId = LeanTween.alpha( gameObject, opacity, 0.7f ).setEase( LeanTweenType.easeInQuad ).setLoopPingPong().id;
     }
 
     void OnDisable() {

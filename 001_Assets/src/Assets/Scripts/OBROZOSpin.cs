@@ -8,7 +8,7 @@ public class OBROZOSpin : MonoBehaviour
     private float nextStepTime;
 
     void Update() {
-        if( Time.time >= nextStepTime ) {
+        if( spin && Time.time >= nextStepTime ) {
             Vector3 angles = transform.localEulerAngles;
             angles.z = ( angles.z - stepSize ) % 360;
             transform.localEulerAngles = angles;

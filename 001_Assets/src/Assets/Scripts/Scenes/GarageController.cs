@@ -681,5 +681,6 @@ public class GarageController : OBROZOController {
       sprite.color = Color.Lerp(begColor, endColor, t);
       yield return null;
     }
+    sprite.color = endColor;
   }
 }
