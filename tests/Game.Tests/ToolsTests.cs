@@ -43,10 +43,9 @@ public class ToolsTests
 		Assert.Contains("Kontagent: customEvent " + scan, log);
 	}
 
-	[Fact]
-	public void TrackEditorLoadsEditsSavesAndCreatesTrackFiles()
+	// the Player started with "editor", on a copy of a track file (Save writes where Load reads), the file loaded; the copy's folder
+	static string OpenEditor()
 	{
-		// the Player started with "editor", on a copy of a track file (Save writes where Load reads)
 		TestWorld.Start(withServer: false);
 		Program.Setup(Host.DataFolder, Host.ResourcesFolder);
 		string tracks = Path.Combine(Directory.CreateTempSubdirectory("hw-assets-").FullName, "tracks");
@@ -55,10 +54,16 @@ public class ToolsTests
 		Host.StreamingAssetsFolder = Path.GetDirectoryName(tracks);
 		Host.LoadScene("editor");
 		Host.Run(0.5f);
-		Track before = Read(tracks);
-
 		Type("type 3 city_easy_001");
 		Type("click Load");
+		return tracks;
+	}
+
+	[Fact]
+	public void TrackEditorLoadsEditsSavesAndCreatesTrackFiles()
+	{
+		string tracks = OpenEditor();
+		Track before = Read(tracks);
 		string[] nodes = GUI.Drawn.Where(d => d.StartsWith("image: node_point")).ToArray();
 		Assert.Equal(3 * before.spline.spline(TrackSpline.Loop.Center).node_count, nodes.Length);
 
@@ -96,6 +101,30 @@ public class ToolsTests
 		Track made = Read(tracks);
 		Assert.Equal(0, made.obstacle_count);
 		Assert.Equal(new Vector2(100, 100), made.size);
+	}
+
+	[Fact]
+	public void TrackEditorDropsThePickedNodeOrObstacleWhenATrackIsLoadedOrNew()
+	{
+		Track file = Read(OpenEditor());
+
+		// a mud patch placed and picked (one past the file's obstacles), then the file loaded again: its buttons still there
+		Type("click Mud");
+		Type("touch 600 400");
+		Type("release");
+		Type("touch 600 400");
+		Type("release");
+		Type("click Load");
+		Assert.Equal(file.obstacle_count, GUI.Drawn.Count(d => d.StartsWith("image: ") && !d.StartsWith("image: node_point")));
+		Assert.Contains("button: New", GUI.Drawn);
+
+		// its last node picked, then a new track of four nodes: its buttons still there
+		string[] at = GUI.Drawn.Where(d => d.StartsWith("image: node_point")).ElementAt(file.spline.spline(TrackSpline.Loop.Center).node_count - 1).Split(' ');
+		Type("touch " + at[2] + " " + at[3]);
+		Type("release");
+		Type("click New");
+		Assert.Equal(3 * 4, GUI.Drawn.Count(d => d.StartsWith("image: node_point")));
+		Assert.Contains("button: Save", GUI.Drawn);
 	}
 
 	static Track Read(string tracks)

@@ -81,7 +81,7 @@ public class TrackEditor : MonoBehaviour
 		{
 			SplineLoop spline = m_track.spline.spline(m_target_loop);
 			SplineLoop.NodeProperties prop = spline.node_properties(m_target_node_index);
-			prop.position = view_camera.ScreenToWorldPoint(mouse_position + m_node_drag_offset);
+			prop.position = view_camera.ScreenToWorldPoint(mouse_position - m_node_drag_offset);
 			spline.set_node_properties(m_target_node_index, prop);
 			update_track();
 		}
@@ -102,7 +102,7 @@ public class TrackEditor : MonoBehaviour
 			else
 			{
 				Track.Obstacle obs = m_track.obstacle(m_target_obstacle);
-				obs.position = (Vector2)view_camera.ScreenToWorldPoint(mouse_position + m_node_drag_offset);
+				obs.position = (Vector2)view_camera.ScreenToWorldPoint(mouse_position - m_node_drag_offset);
 				m_track.update_obstacle(m_target_obstacle, obs);
 			}
 			
@@ -328,7 +328,7 @@ public class TrackEditor : MonoBehaviour
 			m_target_obstacle = -1;
 		}
 		
-		if(m_target_loop == TrackSpline.Loop.Center && GUI.Button(new Rect(10,320+500,120,50), "Regen Boundaries"))
+		if(m_track != null && m_target_loop == TrackSpline.Loop.Center && GUI.Button(new Rect(10,320+500,120,50), "Regen Boundaries"))
 		{
 			m_track.spline.regen_boundaries();
 			update_track();
@@ -336,13 +336,11 @@ public class TrackEditor : MonoBehaviour
 		
 		// ----------------
 		
-		if(GUI.Button(new Rect(400,10,150,50), "Set Size"))
+		if(m_track != null && GUI.Button(new Rect(400,10,150,50), "Set Size"))
 		{
-			Vector2 set_size = new Vector2(
-				float.Parse(m_width_string),
-				float.Parse(m_height_string));
-			
-			m_track.size = set_size/pixels_per_meter;
+			Vector2 set_size = new Vector2();
+			if(float.TryParse(m_width_string, out set_size.x) && float.TryParse(m_height_string, out set_size.y))
+				m_track.size = set_size/pixels_per_meter;
 		}
 		
 		m_track_name = GUI.TextField(
@@ -359,7 +357,7 @@ public class TrackEditor : MonoBehaviour
 			load_track();
 		}
 		
-		if(GUI.Button(new Rect(10,10+120,150,50), "Save"))
+		if(m_track != null && GUI.Button(new Rect(10,10+120,150,50), "Save"))
 		{
 			save_track();
 		}
@@ -413,6 +411,8 @@ public class TrackEditor : MonoBehaviour
 			m_track = new Track(m_track_name, r, true);
 			update_track();
 			m_mode = Mode.None;
+			m_target_node_index = -1;
+			m_target_obstacle = -1;
 			m_width_string = string.Empty + (m_track.size.x*pixels_per_meter);
 			m_height_string = string.Empty + (m_track.size.y*pixels_per_meter);
 		}
@@ -424,6 +424,8 @@ public class TrackEditor : MonoBehaviour
 		m_track = new Track(m_track_name);
 		update_track();
 		m_mode = Mode.None;
+		m_target_node_index = -1;
+		m_target_obstacle = -1;
 		m_width_string = string.Empty + (m_track.size.x*pixels_per_meter);
 		m_height_string = string.Empty + (m_track.size.y*pixels_per_meter);
 	}
