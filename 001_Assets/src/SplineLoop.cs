@@ -403,7 +403,7 @@ public class SplineLoop {
             
             double this_length = 0;
             
-            for (int j = 1; j < num_steps; j++) {
+            for (int j = 1; j <= num_steps; j++) {
                 float t = (float)j / (float)num_steps;
                 
                 Vector3 p1 = lerp_cubic_spline(v00, v0, v1, v11, t, node.tension, node.bias);
