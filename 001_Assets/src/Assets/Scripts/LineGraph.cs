@@ -19,6 +19,8 @@ public class LineGraph : MonoBehaviour
 
 	public void DrawTrack(Track track)
 	{
+		if (lineMaterial != null)
+			Destroy(lineMaterial);
 		lineMaterial = new Material( "Shader \"Lines/Colored Blended\" {" +
 			"SubShader { Pass {  " +
 			"Blend SrcAlpha OneMinusSrcAlpha  " +
@@ -63,6 +65,12 @@ public class LineGraph : MonoBehaviour
 			rightColor[i] = Color.Lerp(Color.white, Color.red, colorR);
 		}
 		enabled = true;
+	}
+
+	void OnDestroy()
+	{
+		if (lineMaterial != null)
+			Destroy(lineMaterial);
 	}
 
 	// Will be called after all regular rendering is done

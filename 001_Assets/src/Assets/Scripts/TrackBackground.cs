@@ -32,6 +32,7 @@ public class TrackBackground
 
 	public void cleanup()
 	{
+		Object.Destroy( m_sprite_obj.renderer.sharedMaterial );
 		Object.Destroy( m_sprite_obj );
 		m_sprite_obj = null;
 	}

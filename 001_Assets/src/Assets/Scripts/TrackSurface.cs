@@ -139,7 +139,7 @@ public class TrackSurface
 
 		for ( float x = left_bound; x <= right_bound; x += m_meters_per_element.x )
 		{
-			for ( float y = bottom_bound; y <= top_bound; y += m_meters_per_element.x )
+			for ( float y = bottom_bound; y <= top_bound; y += m_meters_per_element.y )
 			{
 				// make sure we're within the radius
 				if ( Vector2.Distance( new Vector2( x, y ), new Vector2( p0.x, p0.y ) ) > radius )
@@ -160,7 +160,7 @@ public class TrackSurface
 
 		for ( float x = left_bound; x <= right_bound; x += m_meters_per_element.x )
 		{
-			for ( float y = bottom_bound; y <= top_bound; y += m_meters_per_element.x )
+			for ( float y = bottom_bound; y <= top_bound; y += m_meters_per_element.y )
 			{
 				modify( layer, calc_coord( new Vector2( x, y ) ), on );
 			}
