@@ -318,6 +318,7 @@ namespace eltero
 					if( value != text_mesh.text )
 					{
 					text_mesh.text = value;
+					text_mesh.characterSize = 10;
 					original_size = Vector2.zero;
 					}
 				}
@@ -399,6 +400,7 @@ namespace eltero
 			{
 				element.visible = page_id == element.page_id;
 			}
+			m_shown_page_id = page_id;
 			
 			m_page_clicked_callback    = on_click;
 			m_page_clicked_button_down = false;
@@ -414,7 +416,7 @@ namespace eltero
 				{
 					foreach( var element in m_elements )
 					{
-						element.visible = value;
+						element.visible = value && ( m_shown_page_id == null || element.page_id == m_shown_page_id );
 					}
 					m_soft_hidden = ! value;
 				}
@@ -658,7 +660,7 @@ namespace eltero
 			if( button != null )
 			{
 				button.enabled = enabled;
-				set_sprite_frame(id,2);
+				set_sprite_frame(id,enabled ? 0 : 2);
 			}
 			else
 			{
@@ -697,7 +699,7 @@ namespace eltero
 		{
 			float scale = 1.0f;
 			int  difference = (int)base_scale - (int)actual_scale;
-			if( difference < 0 ) scale = Mathf.Pow( 2.0f, 1.0f / -difference ); else scale = Mathf.Pow( 0.5f, difference );
+			if( difference < 0 ) scale = Mathf.Pow( 2.0f, -difference ); else scale = Mathf.Pow( 0.5f, difference );
 			return scale;
 		}
 		void update_layout()
@@ -789,5 +791,6 @@ namespace eltero
 		private AlignmentVector m_layout_alignment;
 		private AlignmentVector m_layout_screen_alignment;
 		private int m_layout_page_id;
+		private int? m_shown_page_id;
 	}
 }
