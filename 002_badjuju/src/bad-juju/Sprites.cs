@@ -28,8 +28,8 @@ namespace eltero
 
         public Sprites(Material mat, int width, int height, int max_sprites)
         {
-            float u = mat.mainTexture.width / width;
-            float v = mat.mainTexture.height / height;
+            float u = (float)mat.mainTexture.width / width;
+            float v = (float)mat.mainTexture.height / height;
             AtlasFrame af = new AtlasFrame();
             af.tcoords = new Rect(0,0,u,v);
             af.width = mat.mainTexture.width;
@@ -127,7 +127,11 @@ namespace eltero
         public void remove(int index)
         {
             m_sprite_info.RemoveAt(index);
-            remove_sprite_verts(index);
+            for (int i = index; i < m_sprite_info.Count; ++i)
+            {
+                update_sprite_verts(i, m_sprite_info[i]);
+            }
+            remove_sprite_verts(m_sprite_info.Count);
         }
 
         public static Sprites create_single_sprite(Material mat, float size, Vector3 position)
