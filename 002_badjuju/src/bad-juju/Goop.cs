@@ -166,7 +166,7 @@ namespace eltero
             m_project_sku_id = null;
             m_session_id = null;
             m_player_id = null;
-            m_project_sku_id = null;
+            m_player_platform_uid = null;
             m_environment = null;
         }
 
@@ -331,6 +331,11 @@ namespace eltero
         public void get_leaderboard_page(ResponseDelegate response_delegate, string leaderboard_schema_id,
                             string per_value, int index, int count, string player_id = null)
         {
+            if (!session_ok(response_delegate))
+            {
+                return;
+            }
+
             string url = "goop.leaderboard." + project_sku_id + ".schema." + leaderboard_schema_id + ".environment." + environment;
             if (per_value != null)
             {
