@@ -85,6 +85,8 @@ namespace eltero
         public override void SetAchievementCompleted(int achievementNumber)
         {
             Debug.Log("Achievement: " + achievementNumber);
+            if (AchievementPost != null)
+                AchievementPost(true);
         }
         public override int GetAchievementPoints(int achievementNumber)
         {

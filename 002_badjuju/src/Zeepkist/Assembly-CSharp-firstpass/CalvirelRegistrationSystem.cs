@@ -595,7 +595,7 @@ public class CalvirelRegistrationSystem : MonoBehaviour
     private static UserNameSelection[] RandomUserNameSelections(UserNameSelection initialSelection, RegistrationOptions options, int count)
     {
         List<UserNameSelection> list = new List<UserNameSelection>();
-        foreach (int num in RandomNumbers(0, options.UserNameField3Options.Length - 1, count, initialSelection.Field3))
+        foreach (int num in RandomNumbers(0, options.UserNameField3Options.Length, count, initialSelection.Field3))
         {
             list.Add(new UserNameSelection()
                 {

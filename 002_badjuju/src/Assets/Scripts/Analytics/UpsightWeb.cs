@@ -95,7 +95,7 @@ namespace eltero
 			// Add remaining params.
 			foreach(KeyValuePair<string, string> pair in opts) 
 			{
-				if(pair.Key=="s") continue; // Not allowed.
+				if(pair.Key=="s" || pair.Key=="n") continue; // Not allowed.
 				allParams.Add(pair.Key, pair.Value);
 			}
 			
@@ -174,7 +174,7 @@ namespace eltero
 				builder.Append(isFirst ? "?" : ",");
 				builder.Append(pair.Key);
 				builder.Append("=");
-				builder.Append(pair.Value);
+				builder.Append(WWW.EscapeURL(pair.Value));
 				isFirst = false;
 			}
 			return builder.ToString();
