@@ -67,7 +67,8 @@ namespace eltero
         }
 
         /// <summary>
-        /// which edge of a rect (centre, up direction, width across, height along up) is nearest to point
+        /// which edge of a rect (centre, up direction, width across, height along up) is nearest to point;
+        /// TOP is the edge behind up (met first moving along up, as a car meets a ramp turned to the track), BOTTOM the edge ahead
         /// </summary>
         public static RectEdge rect_edge_of_point(Vector2 center, Vector2 up, float width, float height, Vector2 point)
         {
