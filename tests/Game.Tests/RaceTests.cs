@@ -78,7 +78,14 @@ public class RaceTests
 		Assert.True(TestWorld.RunUntil(() => Texts().Contains("2")));
 		Assert.Equal(GameManager.Countdown.Mark2, game.countdown);
 		Assert.True(TestWorld.RunUntil(() => game.game_state == GameManager.GameState.Playing));
-		Assert.True(Drive(game, () => game.game_state == GameManager.GameState.Results));
+		float behind = 0f;	// the farthest the car's point on the centre line lay ahead of or behind the car
+		Assert.True(Drive(game, () =>
+		{
+			Car.State s = game.GetComponent<CarsManager>().car_state(0);
+			behind = Mathf.Max(behind, Mathf.Abs(Vector3.Dot(s.position - s.track_position, s.track_direction)));
+			return game.game_state == GameManager.GameState.Results;
+		}));
+		Assert.InRange(behind, 0f, 0.25f);
 		TestWorld.RunUntil(() => false, 1f);
 
 		GameManager.RaceResults results = game.race_results;
@@ -92,6 +99,13 @@ public class RaceTests
 		Assert.Contains(new[] { "1st", "2nd", "3rd", "4th" }[results.place - 1], texts);
 		float t = results.track_time;
 		Assert.Contains(string.Format("0:{0:D2}:{1:D2}", (int)t, Mathf.FloorToInt((t - Mathf.Floor(t)) * 100f)), texts);
+		Assert.Equal(new[] { "button_next", "button_replay" }, TrackScene.Buttons().Keys.OrderBy(k => k));
+		// the app left and come back to on the results: paused, and the pause menu's resume goes back to them
+		Host.Pause(true);
+		Host.Pause(false);
+		Assert.True(game.paused);
+		Assert.True(Click("resume_button"));
+		Assert.False(game.paused);
 		Assert.Equal(new[] { "button_next", "button_replay" }, TrackScene.Buttons().Keys.OrderBy(k => k));
 
 		// rewards: coins, track and car stats, stars; the end-of-level event when the player goes on
@@ -192,6 +206,24 @@ public class RaceTests
 		Assert.True(Drive(game, () => game.game_state == GameManager.GameState.Results));
 		Assert.Equal(game.race_results.track_time < time ? 1 : 2, game.race_results.place);
 		Assert.Equal(0, game.race_results.stars);
+	}
+
+	[Fact]
+	public void AGhostOfOneSampleStaysWhereItWasAndTheRaceEnds()
+	{
+		Setup();
+		// a run recorded for under ten ticks holds one sample
+		var recording = new track.ReplayManager();
+		recording.fixed_update_for_recording(new Car.State { position = new Vector3(5f, 7f, 0f), direction = Vector3.up }, 0.02f);
+		GoopManager.instance.send_ghost(recording.get_recording(new track.ReplayManager.Info { goop_user_name = "Blink", car_id = "BDD15", track_id = TrackId, track_time = 1f }), TrackId, "BDD15");
+		Assert.True(Received("blob", 1));
+
+		GameManager game = Load(ghost: true);
+		Assert.Equal("Blink", game.ghost_name);
+		Assert.True(TestWorld.RunUntil(() => game.game_state == GameManager.GameState.Playing));
+		Assert.True(Drive(game, () => game.game_state == GameManager.GameState.Results));
+		Assert.Equal(new Vector3(5f, 7f, 0f), game.GetComponent<CarsManager>().replay_car_state.position);
+		Assert.Equal(2, game.race_results.place);
 	}
 
 	[Fact]

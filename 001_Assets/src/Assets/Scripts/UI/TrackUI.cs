@@ -304,6 +304,7 @@ public class TrackUI : MonoBehaviour {
             
             m_results.update(Time.deltaTime);
             m_unlocks.update(Time.deltaTime);
+            m_pause.update(Time.deltaTime);
             
             if(m_results.visible) {
                 var time = Time.timeSinceLevelLoad - m_coin_count_start_time;

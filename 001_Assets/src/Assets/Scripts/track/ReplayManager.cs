@@ -105,7 +105,7 @@ namespace track {
                     else {
                         // Last one can hang for a bit.
                         float t = Mathf.Clamp((m_cur_tick / (float)sample_rate) - (m_samples.Length-2), 1, 2);
-                        Sample sample = lerp(m_samples[m_samples.Length - 2], m_samples[m_samples.Length - 1], t);
+                        Sample sample = lerp(m_samples[Mathf.Max(m_samples.Length - 2, 0)], m_samples[m_samples.Length - 1], t);
                         state = sample_to_state(sample);
                     }
                 }

@@ -802,8 +802,8 @@ public class CarsManager : MonoBehaviour
 		
 		trackLength = track.spline.length;
 		
-		// Segment len isn't exact, but good enough..
-		segmentLength = trackLength / (cashedSamplesCount - 1);
+		// One segment between each two neighbouring samples
+		segmentLength = trackLength / cashedSamplesCount;
 	}
 
 	public void GetCachedSample(ref CachedSample dstSample, CachedSample[] srcSamples, float t)
@@ -857,7 +857,7 @@ public class CarsManager : MonoBehaviour
 			// t between 0..1, segment is enough
 		}
 
-		return t + i * segmentLength;
+		return (t + i) * segmentLength;
 	}
 	
 	float sqr(float x) { return x * x; }

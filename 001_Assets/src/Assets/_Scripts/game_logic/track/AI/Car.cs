@@ -262,7 +262,7 @@ public class Car : MonoBehaviour
         float alpha_before = m_state.last_track_dist;
         float alpha_delta = alpha_after - alpha_before;
         if(alpha_delta > 0.5f)
-            alpha_delta = alpha_before + (1.0f - alpha_after);
+            alpha_delta = -(alpha_before + (1.0f - alpha_after));
         else
         if(alpha_delta < -0.5f)
             alpha_delta = alpha_after + (1.0f - alpha_before);
