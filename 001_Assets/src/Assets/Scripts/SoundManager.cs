@@ -163,7 +163,7 @@ public class SoundManager : MonoBehaviour
 		if(src)
 		{
 			if(skipFade)
-				Destroy(src);
+				Destroy(src.gameObject);
 			else
 				StartCoroutine(FadeAndStopCoroutine(src));
 		}
@@ -177,7 +177,7 @@ public class SoundManager : MonoBehaviour
 			yield return null;
 		}
 
-		Destroy(src);
+		Destroy(src.gameObject);
 	}
 
 

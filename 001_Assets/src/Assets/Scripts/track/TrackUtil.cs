@@ -55,7 +55,7 @@ public static class TrackUtil
         // try any opponent
         if(foundCar == null)
         {
-            foundCar = FindOpponent(available_car_ids, carType, opponents[0]);
+            foundCar = FindOpponent(available_car_ids, trackCarType, opponents[0]);
             if(foundCar == null)
                 foundCar = FindRandomOpponent(available_car_ids);
         }

@@ -293,11 +293,11 @@ public class CarsManager : MonoBehaviour
             {
                 float cameraToCarDist = s.jumpCamHeight;
                 float scale = cameraToCarDist / Mathf.Max(( cameraToCarDist - s.jump_altitude * 2f ), float.Epsilon);
-                ss.size  = scale * calc_car_sprite_size( 0 );
+                ss.size  = scale * calc_car_sprite_size_with_props( CarResourceManager.properties( replay_manager.info.car_id ), car_ind );
             }
             else
             {
-                ss.size = calc_car_sprite_size( 0 );
+                ss.size = calc_car_sprite_size_with_props( CarResourceManager.properties( replay_manager.info.car_id ), car_ind );
             }
 			m_sprites.modify( car_ind, ss );
 		}

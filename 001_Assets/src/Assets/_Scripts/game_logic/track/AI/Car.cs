@@ -717,7 +717,7 @@ public class Car : MonoBehaviour
         }
         else
         {
-            worldContactPos = new Vector3(0f, 0.5f * m_collider.size.y, 0f);
+            worldContactPos = transform.TransformPoint(new Vector3(0f, 0.5f * m_collider.size.y, 0f));
         }
 
         OnCollide(colliderType, worldContactPos);
@@ -770,7 +770,8 @@ public class Car : MonoBehaviour
 
     public void OnSpeedPowerup()
     {
-        StartCoroutine(SpeedPowerupCoroutine());
+        StopCoroutine("SpeedPowerupCoroutine");
+        StartCoroutine("SpeedPowerupCoroutine");
     }
 
     private IEnumerator SpeedPowerupCoroutine()
