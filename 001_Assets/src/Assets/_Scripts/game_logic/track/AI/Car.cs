@@ -262,7 +262,7 @@ public class Car : MonoBehaviour
         float alpha_before = m_state.last_track_dist;
         float alpha_delta = alpha_after - alpha_before;
         if(alpha_delta > 0.5f)
-            alpha_delta = alpha_before + (1.0f - alpha_after);
+            alpha_delta = -(alpha_before + (1.0f - alpha_after));
         else
         if(alpha_delta < -0.5f)
             alpha_delta = alpha_after + (1.0f - alpha_before);
@@ -717,7 +717,7 @@ public class Car : MonoBehaviour
         }
         else
         {
-            worldContactPos = new Vector3(0f, 0.5f * m_collider.size.y, 0f);
+            worldContactPos = transform.TransformPoint(new Vector3(0f, 0.5f * m_collider.size.y, 0f));
         }
 
         OnCollide(colliderType, worldContactPos);
@@ -770,7 +770,8 @@ public class Car : MonoBehaviour
 
     public void OnSpeedPowerup()
     {
-        StartCoroutine(SpeedPowerupCoroutine());
+        StopCoroutine("SpeedPowerupCoroutine");
+        StartCoroutine("SpeedPowerupCoroutine");
     }
 
     private IEnumerator SpeedPowerupCoroutine()
