@@ -77,6 +77,19 @@ public class BackendTests
 	}
 
 	[Fact]
+	public void AFirstStartWithTheServerDownGivesTheSilhouettesForCarImages()
+	{
+		TestWorld.Start(withServer: false);
+		TestWorld.Boot();
+		// the boot gives up waiting for the title settings after 10 s, tries the car data, then opens the menus
+		Assert.True(TestWorld.RunUntil(() => { System.Threading.Thread.Sleep(20); return Application.loadedLevelName == "main"; }, 30f));
+		AssetBundleManager assets = eltero.MonoSingleton<AssetBundleManager>.Instance;
+		Assert.False(assets.has_downloaded_car_data);
+		Assert.Equal("silhouette_thumb", assets.load_car_thumbnail_texture("BFD26").name);
+		Assert.Equal("silhouette_34", assets.load_car_garage_sprite("BFD26", null, null).texture.name);
+	}
+
+	[Fact]
 	public void AStartWithTheServerDownShowsTheCarsOfTheLastStartOnline()
 	{
 		TestWorld.StartGame();

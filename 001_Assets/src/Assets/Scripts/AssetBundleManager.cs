@@ -167,7 +167,7 @@ public class AssetBundleManager : eltero.MonoSingleton<AssetBundleManager>
 			string asset_bundle_name = car_images_asset_bundle_name(asset_bundle);
 			if (m_car_image_bundles.ContainsKey(asset_bundle_name))
 			{
-				tex = m_car_image_bundles[asset_bundle_name].Load(car_top_asset_name, typeof(Texture2D)) as Texture2D;
+				tex = m_car_image_bundles[asset_bundle_name].Load(car_top_asset_name, typeof(Texture2D)) as Texture2D ?? m_default_34_image;
 				if (tex != null && !m_outstanding_textures.ContainsKey(tex))
 				{
 					m_outstanding_textures.Add(tex, m_car_image_bundles[asset_bundle_name]);
@@ -204,7 +204,10 @@ public class AssetBundleManager : eltero.MonoSingleton<AssetBundleManager>
 			if (on_sprite_loaded != null)
 			{
 				Sprite updated_sprite = tex_to_sprite(updated_texture);
-				m_outstanding_sprites.Add(updated_sprite, updated_texture);
+				if (updated_sprite != null)
+				{
+					m_outstanding_sprites.Add(updated_sprite, updated_texture);
+				}
 				on_sprite_loaded(updated_sprite);
 			}
 		}, 		         delegate{
@@ -214,7 +217,10 @@ public class AssetBundleManager : eltero.MonoSingleton<AssetBundleManager>
 			}
 		});
 		Sprite return_sprite = tex_to_sprite(car_texture);
-		m_outstanding_sprites.Add(return_sprite, car_texture);
+		if (return_sprite != null)
+		{
+			m_outstanding_sprites.Add(return_sprite, car_texture);
+		}
 		return return_sprite;
 	}
 
@@ -553,17 +559,17 @@ public class AssetBundleManager : eltero.MonoSingleton<AssetBundleManager>
 		    			Debug.LogError ("AssetBundleManager: found duplicate thumb name " + thumb_texture.name);
 		    		}
 		    	}
-
-		        // load the default image, we should be able to show this no matter what
-		        
-				m_thumbnail_textures.Add(String.Empty, Resources.Load(resource_thumbs_dir() + "silhouette_thumb", typeof(Texture2D)) as Texture2D);
-				m_default_34_image = Resources.Load(resource_image_dir() + "silhouette_34", typeof(Texture2D)) as Texture2D;
 		    }
 		    else
 		    {
 		    	Debug.LogError ("AssetBundleManager: car data bundle does not contain main car data file!");
 		    }
 		}
+
+		// load the default image, we should be able to show this no matter what
+
+		m_thumbnail_textures.Add(String.Empty, Resources.Load(resource_thumbs_dir() + "silhouette_thumb", typeof(Texture2D)) as Texture2D);
+		m_default_34_image = Resources.Load(resource_image_dir() + "silhouette_34", typeof(Texture2D)) as Texture2D;
 
         m_refreshing_car_data = false;
 	}
