@@ -66,6 +66,29 @@ public class GarageTests
 	}
 
 	[Fact]
+	public void AScannedCarOverTheCapComesDownToItWithTheNextUpgrade()
+	{
+		NavCtrl nav = Open("MainPlayButton");
+		string id = nav.garageScreen.GetComponent<GarageController>().currentCarId;
+		// its speed bought up to 8, then its code entered: the scan's 2 take it over the cap
+		Progress.CarState car = Progress.car_state(id);
+		car.attrib_upgrades.speed = 8 - car.attrib_base.speed;
+		Progress.set_car_state(id, car);
+		Type("click TopNavLeftButton");
+		Type("click MainCollectButton");
+		Keycode(id.ToLower());
+		Type("click CarRewardCloseButton");
+		Assert.Equal(10, Progress.car_state(id).attribs.speed);
+
+		// one step of acceleration: the speed is capped at 9 with the scan's 2 counted
+		Type("click CheatAddCoins");
+		Type("click garageNGUI/AccelStat");
+		Type("click upgradeButton");
+		Assert.Equal(9, Progress.car_state(id).attribs.speed);
+		Assert.StartsWith("[FF6022]9", Label("statSpeed"));
+	}
+
+	[Fact]
 	public void UpgradeOverlaySumsTheChosenStepsAndPaysOrRefuses()
 	{
 		NavCtrl nav = Open("MainPlayButton");

@@ -159,22 +159,22 @@ public class Progress
 
 		if (attribs.speed        > init)
 		{
-			valid.speed          = init - attrib_base.speed;
+			valid.speed         -= attribs.speed - init;
 			levelExceeded        = true;
 		}
 		if (attribs.acceleration > init)
 		{
-			valid.acceleration   = init - attrib_base.acceleration;
+			valid.acceleration  -= attribs.acceleration - init;
 			levelExceeded        = true;
 		}
 		if (attribs.steering     > init)
 		{
-			valid.steering       = init - attrib_base.steering;
+			valid.steering      -= attribs.steering - init;
 			levelExceeded        = true;
 		}
 		if (attribs.durability   > init)
 		{
-			valid.durability     = init - attrib_base.durability;
+			valid.durability    -= attribs.durability - init;
 			levelExceeded        = true;
 		}
 
