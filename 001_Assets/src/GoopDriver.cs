@@ -216,6 +216,7 @@ public class GoopDriver : MonoBehaviour
                     eltero.Slog.Log("GoopDriver: merging: ");
                     eltero.Slog.Log(player_data);
                     Progress.merge_state_from_json(player_data);
+                    has_set_data = true;
                 }
             }
 

@@ -262,6 +262,7 @@ public class CarResourceManager
         catch (Exception exc)
         {
             Debug.LogError("Couldn't parse car JSON: "+exc);
+            m_properties = new Dictionary<string, Properties>();
         }
     }
 

@@ -12,6 +12,7 @@ public class CarImagePreview : MonoBehaviour {
     private Vector3 originalScale;
     private Vector3 originalBoxColliderSize;
     private Material originalMaterial;
+    private Material thumbnailMaterial;
     private SpriteRenderer spriteRenderer;
 	private UITexture texture;
     private bool isThumbnail;
@@ -77,7 +78,10 @@ public class CarImagePreview : MonoBehaviour {
             this.imageNode.GetComponent<BoxCollider2D>().size = this.originalBoxColliderSize / (isThumbnail ? 5 : 1);
         }
         // use shader
-        var material = isThumbnail ? new Material(this.previewShader) : this.originalMaterial;
+        if (isThumbnail && this.thumbnailMaterial == null) {
+            this.thumbnailMaterial = new Material(this.previewShader);
+        }
+        var material = isThumbnail ? this.thumbnailMaterial : this.originalMaterial;
 
         // show loading text in case garage texture hasn't loaded yet
         if (this.loadingText != null) {

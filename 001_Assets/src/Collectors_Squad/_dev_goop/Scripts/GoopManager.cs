@@ -245,7 +245,7 @@ public class GoopManager
 
 		try
 		{
-			return Convert.ToSingle(string_val);
+			return Convert.ToDouble(string_val);
 		}
 		catch(FormatException)
 		{
