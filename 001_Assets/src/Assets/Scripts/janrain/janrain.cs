@@ -31,6 +31,7 @@ public class Janrain {
 			GoopManager.instance.janrain_username(username, response_delegate);
 			return true;
 		}
+		response_delegate(null);
 		return false;
 	}
 	

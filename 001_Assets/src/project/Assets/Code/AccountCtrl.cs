@@ -420,6 +420,8 @@ public class AccountCtrl : MonoBehaviour {
 								formRegisterAlternativeUsernameButton.SetActive(true);
 							}
 						}
+					} else {
+						ErrorText(Language.Get("GENERIC_ERROR"));
 					}
 				});
 		} else {
@@ -572,7 +574,7 @@ public class AccountCtrl : MonoBehaviour {
 			eltero.MonoSingleton<JanrainLegacy>.Instance.MergeOldUser(delegate(bool mergeSuccess, string oldUser) {
 				eltero.MonoSingleton<JanrainLegacy>.Instance.ClearOldUserToMerge();
 				if (!mergeSuccess) {
-					Debug.LogWarning("Legacy Janrain merge failed -- try logging in with old username: " + eltero.MonoSingleton<JanrainLegacy>.Instance.OldUserToMerge);
+					Debug.LogWarning("Legacy Janrain merge failed -- try logging in with old username: " + oldUser);
 				}
 				onFinish();
 			});
