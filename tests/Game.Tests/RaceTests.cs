@@ -101,8 +101,7 @@ public class RaceTests
 		Assert.Contains(string.Format("0:{0:D2}:{1:D2}", (int)t, Mathf.FloorToInt((t - Mathf.Floor(t)) * 100f)), texts);
 		Assert.Equal(new[] { "button_next", "button_replay" }, TrackScene.Buttons().Keys.OrderBy(k => k));
 		// the app left and come back to on the results: paused, and the pause menu's resume goes back to them
-		Host.Pause(true);
-		Host.Pause(false);
+		TestWorld.Type("home");
 		Assert.True(game.paused);
 		Assert.True(Click("resume_button"));
 		Assert.False(game.paused);
