@@ -242,16 +242,16 @@ public class TrackEditor : MonoBehaviour
 				SplineLoop.NodeProperties prop = spline.node_properties(m_target_node_index);
 				SplineLoop.NodeProperties new_prop = prop;
 				
-				bool no_obs 	 = (prop.flags & 1u) != 0u;
-				bool hard_edge = (prop.flags & 2u) != 0u;
+				bool no_obs 	 = (prop.flags & (uint)TrackSpline.NodeFlags.NoObstacles) != 0u;
+				bool hard_edge = (prop.flags & (uint)TrackSpline.NodeFlags.HardEdge) != 0u;
 				
 				no_obs = GUI.Toggle(new Rect(900, 10, 64, 64), no_obs, "no obs");
 				hard_edge = GUI.Toggle(new Rect(1000, 10, 64, 64), hard_edge, "hard edge");
 				
 				new_prop.flags = 0u;
 				
-				if(no_obs) new_prop.flags |= 1u;
-				if(hard_edge) new_prop.flags |= 2u;
+				if(no_obs) new_prop.flags |= (uint)TrackSpline.NodeFlags.NoObstacles;
+				if(hard_edge) new_prop.flags |= (uint)TrackSpline.NodeFlags.HardEdge;
 				
 				new_prop.bias = GUI.HorizontalSlider(new Rect(900, 128, 256, 64), prop.bias, -1.0f, 1.0f);
 				new_prop.tension = GUI.HorizontalSlider(new Rect(900, 128 + 60, 256, 64), prop.tension, -1.0f, 1.0f);

@@ -73,9 +73,9 @@ public class CarImagePreview : MonoBehaviour {
     private Material Set(bool isThumbnail) {
         this.isThumbnail = isThumbnail;
         // scale image
-        this.imageNode.transform.localScale = this.originalScale * (isThumbnail ? 5 : 1);
+        this.imageNode.transform.localScale = this.originalScale * (isThumbnail ? AssetBundleManager.CAR_THUMBNAIL_DOWNSCALE_FACTOR : 1);
         if (this.imageNode.GetComponent<BoxCollider2D>() != null) {
-            this.imageNode.GetComponent<BoxCollider2D>().size = this.originalBoxColliderSize / (isThumbnail ? 5 : 1);
+            this.imageNode.GetComponent<BoxCollider2D>().size = this.originalBoxColliderSize / (isThumbnail ? AssetBundleManager.CAR_THUMBNAIL_DOWNSCALE_FACTOR : 1);
         }
         // use shader
         if (isThumbnail && this.thumbnailMaterial == null) {

@@ -143,7 +143,7 @@ public class CollectionCtrl : MonoBehaviour
         if ((car_state.unlocked == false) && (car_state.scanned == false)) {
             if (player_state.coins >= carCost) {
 
-                if (car_id == "CDF56" && !RewardsLogic.can_purchase_golden_car) {
+                if (car_id == CarResourceManager.mission_madness_golden_car_id && !RewardsLogic.can_purchase_golden_car) {
                     this.ShowGoldenCarNotAvailErrorView();
                 } else {
 

@@ -42,7 +42,7 @@ public class GarageUpgradeCtrl : MonoBehaviour
 
 	void UpdateStats ()
 	{
-		int maxStat = 9;
+		int maxStat = CarResourceManager.car_attribute_max;
 		
 		Progress.CarState car = Progress.car_state(car_id);
 		Progress.CarAttributes attribs = car.attribs;

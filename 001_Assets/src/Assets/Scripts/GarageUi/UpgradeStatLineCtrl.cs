@@ -8,7 +8,7 @@ public class UpgradeStatLineCtrl : MonoBehaviour {
 	public GameObject upgradeDescription;
 	public GameObject upgradeAmountText;
 	private int statValue;
-	private int statMax = 9;
+	private int statMax = CarResourceManager.car_attribute_max;
 	private int upgrades;
 
 	private bool scanned;

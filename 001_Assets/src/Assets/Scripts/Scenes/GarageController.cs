@@ -133,7 +133,7 @@ public class GarageController : OBROZOController {
     }
 
     int upgradeCost = UpgradeCost (currentCarId, upgradeAttribute);
-    if (currentUpgradeAmount >= 9) {
+    if (currentUpgradeAmount >= CarResourceManager.car_attribute_max) {
       // no upgrading for you !
       HideUpgradeConfirm ();
       return;
@@ -445,7 +445,7 @@ public class GarageController : OBROZOController {
   private void UpdateCarStats() {
     var car = CarResourceManager.properties (currentCarId);
     var carState = Progress.car_state (currentCarId);
-		int max = 9;
+		int max = CarResourceManager.car_attribute_max;
 
     var carAttribs = carState.attribs;
     statDurabilityText.text = CarStatText(carAttribs.durability, max, carState.attrib_upgrades.durability, carState.scanned);
@@ -568,7 +568,7 @@ public class GarageController : OBROZOController {
     }
 		
     if (carState.scanned) {
-      currentValue = Math.Max (1, currentValue - 2);
+      currentValue = Math.Max (CarResourceManager.car_attribute_min, currentValue - 2);
     }
 
     switch (currentValue) {

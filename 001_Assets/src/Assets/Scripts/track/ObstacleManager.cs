@@ -145,16 +145,16 @@ namespace track {
             }
             switch (obstacle_type) {
                 case ObstacleType.Water:
-                    place_track_surface_obstacle(track, 0, explicit_pos, size, m_water_sprite);
+                    place_track_surface_obstacle(track, (int)Track.SurfaceMap.Layer.WATER, explicit_pos, size, m_water_sprite);
                     break;
                 case ObstacleType.Oil:
-                    place_track_surface_obstacle(track, 1, explicit_pos, size, m_oil_sprite);
+                    place_track_surface_obstacle(track, (int)Track.SurfaceMap.Layer.OIL, explicit_pos, size, m_oil_sprite);
                     break;
                 case ObstacleType.Mud:
-                    place_track_surface_obstacle(track, 2, explicit_pos, size, m_mud_sprite);
+                    place_track_surface_obstacle(track, (int)Track.SurfaceMap.Layer.MUD, explicit_pos, size, m_mud_sprite);
                     break;
                 case ObstacleType.Gravel:
-                    place_track_surface_obstacle(track, 3, explicit_pos, size, m_gravel_sprite);
+                    place_track_surface_obstacle(track, (int)Track.SurfaceMap.Layer.GRAVEL, explicit_pos, size, m_gravel_sprite);
                     break;
                 case ObstacleType.Barrel:
                     if (explicit_obstacle) {

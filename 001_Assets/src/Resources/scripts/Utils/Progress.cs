@@ -155,26 +155,26 @@ public class Progress
 		CarAttributes   valid       = attrib_upgrades;
 		CarAttributes   attribs     = this.attribs;
 
-		int init        = 9;
+		int maxLevel    = CarResourceManager.car_attribute_max;
 
-		if (attribs.speed        > init)
+		if (attribs.speed        > maxLevel)
 		{
-			valid.speed         -= attribs.speed - init;
+			valid.speed         -= attribs.speed - maxLevel;
 			levelExceeded        = true;
 		}
-		if (attribs.acceleration > init)
+		if (attribs.acceleration > maxLevel)
 		{
-			valid.acceleration  -= attribs.acceleration - init;
+			valid.acceleration  -= attribs.acceleration - maxLevel;
 			levelExceeded        = true;
 		}
-		if (attribs.steering     > init)
+		if (attribs.steering     > maxLevel)
 		{
-			valid.steering      -= attribs.steering - init;
+			valid.steering      -= attribs.steering - maxLevel;
 			levelExceeded        = true;
 		}
-		if (attribs.durability   > init)
+		if (attribs.durability   > maxLevel)
 		{
-			valid.durability    -= attribs.durability - init;
+			valid.durability    -= attribs.durability - maxLevel;
 			levelExceeded        = true;
 		}
 
@@ -419,18 +419,18 @@ public class Progress
 
     public static CarState car_state(string car_id)
     {
-        if (car_id == "CDF56")
+        if (car_id == CarResourceManager.mission_madness_golden_car_id)
         {
             if (m_car_states.ContainsKey(car_id))
                 return m_car_states[car_id];
 
-            CarState CS = new CarState();
-            int RS = 10;
+            CarState state = new CarState();
+            int level = CarResourceManager.car_attribute_max_mission_madness;
 
-            CS.attrib_base      = new CarAttributes(RS, RS, RS, RS);
-            CS.attrib_upgrades  = new CarAttributes(0, 0, 0, 0);
+            state.attrib_base      = new CarAttributes(level, level, level, level);
+            state.attrib_upgrades  = new CarAttributes(0, 0, 0, 0);
 
-            return CS;
+            return state;
         }
 
         return m_car_states.ContainsKey(car_id) ? m_car_states[car_id] : new CarState();

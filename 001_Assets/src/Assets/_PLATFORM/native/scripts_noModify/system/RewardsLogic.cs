@@ -136,7 +136,7 @@ public class RewardsLogic
 	public static void car_upgraded(string car_id)
 	{
 	    Progress.CarAttributes attribs = Progress.car_state(car_id).attribs;
-		if(attribs.speed >= 9 && attribs.acceleration >= 9 && attribs.steering >= 9 && attribs.durability >= 9) // All attributes at 10 (internally 9)
+		if(attribs.speed >= CarResourceManager.car_attribute_max && attribs.acceleration >= CarResourceManager.car_attribute_max && attribs.steering >= CarResourceManager.car_attribute_max && attribs.durability >= CarResourceManager.car_attribute_max) // All attributes at 10 (internally 9)
 		{
 			set_achievement("fully_loaded");
 		}
