@@ -176,35 +176,35 @@ public class LegaleseText : MonoBehaviour
     {
         int startParagraphIndex = 0;
 
-        int l = 0; // runningLines
+        int runningLines = 0;
         for (int j = 0; j < paragraphs.Length; j++)
         {
-            if (lineOffset >= l && lineOffset < (l + paragraphs[j].numLines))
+            if (lineOffset >= runningLines && lineOffset < (runningLines + paragraphs[j].numLines))
             {
                 startParagraphIndex = j;
                 break;
             }
-            l += paragraphs[j].numLines;
+            runningLines += paragraphs[j].numLines;
         }
 
-        int pu = paragraphs[startParagraphIndex].numLines; // pageUsed
-        int st = l + paragraphs[startParagraphIndex].numLines - lineOffset; // sectionTally
-        int kl = paragraphs.Length - 1; // last paragraph index
+        int pageUsed = paragraphs[startParagraphIndex].numLines;
+        int sectionTally = runningLines + paragraphs[startParagraphIndex].numLines - lineOffset;
+        int lastParagraphIndex = paragraphs.Length - 1;
         for (int j = startParagraphIndex + 1; j < paragraphs.Length; j++)
         {
-            pu += paragraphs[j].numLines;
-            st += paragraphs[j].numLines;
-            if (st >= numPageLines)
+            pageUsed += paragraphs[j].numLines;
+            sectionTally += paragraphs[j].numLines;
+            if (sectionTally >= numPageLines)
             {
-                kl = j;
+                lastParagraphIndex = j;
                 break;
             }
         }
 
         StringBuilder sb = new StringBuilder();
-        bool canAppendHeader = (kl == (paragraphs.Length - 1));
+        bool canAppendHeader = (lastParagraphIndex == (paragraphs.Length - 1));
 
-        if (l > 0)
+        if (runningLines > 0)
         {
             if(canAppendHeader)
             {
@@ -217,18 +217,18 @@ public class LegaleseText : MonoBehaviour
                 sb.Append('.');
             }
 
-            if (l > 1)
+            if (runningLines > 1)
             {
-                sb.Append('\n', l - 1);
+                sb.Append('\n', runningLines - 1);
             }
         }
 
-        for (int i = startParagraphIndex; i <= kl; i++)
+        for (int i = startParagraphIndex; i <= lastParagraphIndex; i++)
         {
             sb.Append(paragraphs[i].text);
         }
 
-        int remainingLines = totalLines - (l + pu);
+        int remainingLines = totalLines - (runningLines + pageUsed);
         if (remainingLines > 0)
         {
             if (remainingLines > 1)

@@ -162,12 +162,12 @@ public class AssetBundleManager : eltero.MonoSingleton<AssetBundleManager>
 		m_was_thumbnail_loaded_instead_of_car_garage_texture = false;
 		if (CarResourceManager.has_car(car_id))
 		{
-			string car_top_asset_name = car_id + "_34";
+			string car_34_asset_name = car_id + "_34";
 			uint asset_bundle = CarResourceManager.properties(car_id).asset_bundle;
 			string asset_bundle_name = car_images_asset_bundle_name(asset_bundle);
 			if (m_car_image_bundles.ContainsKey(asset_bundle_name))
 			{
-				tex = m_car_image_bundles[asset_bundle_name].Load(car_top_asset_name, typeof(Texture2D)) as Texture2D ?? m_default_34_image;
+				tex = m_car_image_bundles[asset_bundle_name].Load(car_34_asset_name, typeof(Texture2D)) as Texture2D ?? m_default_34_image;
 				if (tex != null && !m_outstanding_textures.ContainsKey(tex))
 				{
 					m_outstanding_textures.Add(tex, m_car_image_bundles[asset_bundle_name]);
@@ -177,7 +177,7 @@ public class AssetBundleManager : eltero.MonoSingleton<AssetBundleManager>
 			else
 			{
 				// submit a request for the asset
-				enqueue_car_image_load_request(new CarImageLoadRequest(car_id, car_top_asset_name, on_texture_loaded, on_texture_load_failed));
+				enqueue_car_image_load_request(new CarImageLoadRequest(car_id, car_34_asset_name, on_texture_loaded, on_texture_load_failed));
 				
 				// send back thumbnail
 				tex = load_car_thumbnail_texture(car_id);
@@ -319,8 +319,8 @@ public class AssetBundleManager : eltero.MonoSingleton<AssetBundleManager>
 
 		// destroy bundles that aren't relevant for current car
 		string asset_bundle_name_for_current_car = CurrentCarBundleName();
-		List<string> acs = new List<string>(m_car_image_bundles.Keys);
-		foreach (string key in acs)
+		List<string> bundle_names = new List<string>(m_car_image_bundles.Keys);
+		foreach (string key in bundle_names)
 		{
 			if (key != asset_bundle_name_for_current_car)
 			{

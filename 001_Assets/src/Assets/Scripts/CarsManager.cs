@@ -329,8 +329,8 @@ public class CarsManager : MonoBehaviour
                 
                 Car.State state_other = m_models[j].state;
                 bool is_mud_spray = state_other.wheel_torque > 1f && state_other.in_mud;
-                float dist_split_screen = Vector3.Distance( state_other.position, state.position );
-                if ( is_mud_spray && dist_split_screen <= 40f )
+                float dist_other = Vector3.Distance( state_other.position, state.position );
+                if ( is_mud_spray && dist_other <= 40f )
                 {
                     Vector3 dir_other = -state_other.direction;
                     Vector3 dir_self = (state.position - state_other.position).normalized;
@@ -498,7 +498,7 @@ public class CarsManager : MonoBehaviour
 		}
 	}
 
-	public void on_obstacle( track.ObstacleManager.ObstacleType obstacle_type, GameObject gameObject, Collider2D collider )
+	public void on_obstacle( track.ObstacleManager.ObstacleType obstacle_type, GameObject obstacle_object, Collider2D collider )
 	{
 		foreach ( Car car_model in m_models )
         {
@@ -515,15 +515,15 @@ public class CarsManager : MonoBehaviour
                     case track.ObstacleManager.ObstacleType.Ramp:
                     {
 						// Calculate the closest edge to the car
-						var boxCollider = gameObject.GetComponent<BoxCollider2D>();
-						Vector2 relativeCarPos = collider.gameObject.transform.position;
+						var boxCollider = obstacle_object.GetComponent<BoxCollider2D>();
+						Vector2 carPos = collider.gameObject.transform.position;
 						float x = boxCollider.size.x;
 						float y = boxCollider.size.y;
-						Vector2 ramp_edge_dir = gameObject.transform.up;
-						Vector2 ramp_edge_pos = gameObject.transform.position;
-						var rampEdge = Util.rect_edge_of_point(ramp_edge_pos, ramp_edge_dir, x, y, relativeCarPos);
+						Vector2 ramp_edge_dir = obstacle_object.transform.up;
+						Vector2 ramp_edge_pos = obstacle_object.transform.position;
+						var rampEdge = Util.rect_edge_of_point(ramp_edge_pos, ramp_edge_dir, x, y, carPos);
 					
-						car_model.OnJumpEnter( gameObject, rampEdge );
+						car_model.OnJumpEnter( obstacle_object, rampEdge );
 						break;
 					}
                 }

@@ -333,10 +333,10 @@ public class GameManager : MonoBehaviour {
     void load_track()
     {
         // Load and create the track
-        var track_dir = Config.track; 
-        using (var reader = Util.streaming_resource_assets_binary_reader(Path.Combine("tracks", track_dir + ".track")))
+        var track_id = Config.track; 
+        using (var reader = Util.streaming_resource_assets_binary_reader(Path.Combine("tracks", track_id + ".track")))
         {
-            m_track = new Track(track_dir, reader, false);
+            m_track = new Track(track_id, reader, false);
         }
         spline_debug_view.refresh(m_track);
 

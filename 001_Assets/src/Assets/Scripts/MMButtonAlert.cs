@@ -10,12 +10,12 @@ public class MMButtonAlert : MonoBehaviour
 		int ppref = eltero.UserData.HasKey (playerPrefsStr) ? eltero.UserData.GetInt (playerPrefsStr) : -1;
 		int mmvalue = (int)MissionMadnessUtil.LatestMissionAvailable;
 
-		var sequence = gameObject.GetComponent<TweenScale> ();
+		var tween = gameObject.GetComponent<TweenScale> ();
 		if (ppref < mmvalue) {
-			sequence.enabled = true;
-			sequence.PlayForward ();
+			tween.enabled = true;
+			tween.PlayForward ();
 		} else {
-			sequence.enabled = false;
+			tween.enabled = false;
 		}
 	}
 

@@ -391,8 +391,8 @@ public class TrackEditor : MonoBehaviour
 	void save_track()
 	{
 		string sa_path = Application.streamingAssetsPath;
-		string uv_path = Path.Combine(sa_path, "tracks");
-		string path = Path.Combine(uv_path, m_track_name + ".track");
+		string tracks_path = Path.Combine(sa_path, "tracks");
+		string path = Path.Combine(tracks_path, m_track_name + ".track");
 		using(BinaryWriter w = new BinaryWriter(File.Open(path, FileMode.Create)))
 		{
 			m_track.save(w);
@@ -404,8 +404,8 @@ public class TrackEditor : MonoBehaviour
 	void load_track()
 	{
 		string sa_path = Application.streamingAssetsPath;
-		string uv_path = Path.Combine(sa_path, "tracks");
-		string path = Path.Combine(uv_path, m_track_name + ".track");
+		string tracks_path = Path.Combine(sa_path, "tracks");
+		string path = Path.Combine(tracks_path, m_track_name + ".track");
 		using(BinaryReader r = new BinaryReader(File.Open(path, FileMode.Open)))
 		{
 			m_track = new Track(m_track_name, r, true);

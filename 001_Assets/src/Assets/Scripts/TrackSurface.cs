@@ -50,9 +50,9 @@ public class TrackSurface
 
 	public TrackSurface(Vector2 size)
 	{
-		float m_elements_per_meter	 = 1;
-		int map_width_elements		 = Mathf.CeilToInt( size.x * m_elements_per_meter );
-		int map_height_elements		 = Mathf.CeilToInt( size.y * m_elements_per_meter );
+		float elements_per_meter	 = 1;
+		int map_width_elements		 = Mathf.CeilToInt( size.x * elements_per_meter );
+		int map_height_elements		 = Mathf.CeilToInt( size.y * elements_per_meter );
 		m_map						 = new byte[map_width_elements, map_height_elements];
 		m_size						 = size;
 		m_meters_per_element		 = new Vector2( size.x / map_width_elements, size.y / map_height_elements );

@@ -100,9 +100,9 @@ public class CarImagePreview : MonoBehaviour {
 
     void SetLoadingText(string text) {
         if (this.loadingText != null) {
-            var tex = this.loadingText.GetComponent<UILabel>();
-            if (tex != null) {
-                tex.text = text;
+            var label = this.loadingText.GetComponent<UILabel>();
+            if (label != null) {
+                label.text = text;
             } else {
                 var mesh = this.loadingText.GetComponent<TextMesh>();
                 if (mesh != null) {

@@ -29,8 +29,8 @@ public class TrackUI : MonoBehaviour {
     SimpleGUI		m_unlocks;
     
     int				m_lap_icon_id;
-    int				m_track_time_text;
-    int				m_track_placement_text;
+    int				m_track_time_text_id;
+    int				m_track_placement_text_id;
     int				m_last_lap_count;
     float			m_lap_count_flash_time;
     string[]		m_place_strings;
@@ -94,10 +94,10 @@ public class TrackUI : MonoBehaviour {
         //We need more space for Placement_1 because it's larger then the other placements in Japanese
         bool extraJpSpaceForPlacement1 = (Language.CurrentLanguage() == LanguageCode.ja || Language.CurrentLanguage() == LanguageCode.ja_KANA);
         Vector2 textPosition = new Vector2((extraJpSpaceForPlacement1 ? 0 : -20), 67);
-        m_track_placement_text = m_hud.text(textPosition, m_place_strings[0], font, 100, new Color32(255, 255, 255, 255), 300);
+        m_track_placement_text_id = m_hud.text(textPosition, m_place_strings[0], font, 100, new Color32(255, 255, 255, 255), 300);
         
         m_hud.anchors(SimpleGUI.Anchor.UpCenter, SimpleGUI.Anchor.MiddleLeft);
-        m_track_time_text = m_hud.text(new Vector2(16, 72), "0:00:000", m_num_font, 32, new Color32(253, 166, 44, 255));
+        m_track_time_text_id = m_hud.text(new Vector2(16, 72), "0:00:000", m_num_font, 32, new Color32(253, 166, 44, 255));
         
         m_hud.anchors(SimpleGUI.Anchor.UpRight);
         m_hud.text(new Vector2(33, 16), Language.Get("TUI_LAP"), font, 32, Color.red);
@@ -340,7 +340,7 @@ public class TrackUI : MonoBehaviour {
             }
 
             m_hud.set_text_string(
-                m_track_placement_text,
+                m_track_placement_text_id,
                 m_place_strings[Mathf.Max(0, main.player_place-1)]
             );
             
@@ -372,7 +372,7 @@ public class TrackUI : MonoBehaviour {
             update_player_track_time(main.player_track_time);
             
             m_hud.set_text_string(
-                m_track_time_text,
+                m_track_time_text_id,
                 m_track_time_builder.ToString()
             );
 
@@ -513,13 +513,13 @@ public class TrackUI : MonoBehaviour {
     {
         m_track_time_builder.Remove(0, m_track_time_builder.Length);
                 
-        int seconds = Mathf.FloorToInt(time / 60.0f);
-        int minutes = Mathf.FloorToInt(time - seconds*60.0f);
+        int minutes = Mathf.FloorToInt(time / 60.0f);
+        int seconds = Mathf.FloorToInt(time - minutes*60.0f);
         int miliseconds = Mathf.FloorToInt((time - Mathf.Floor(time))*100.0f);
 
-        m_track_time_builder.Append(seconds);
+        m_track_time_builder.Append(minutes);
         m_track_time_builder.Append(":");
-        m_track_time_builder.AppendFormat("{0:D2}", minutes);
+        m_track_time_builder.AppendFormat("{0:D2}", seconds);
         m_track_time_builder.Append(":");
         m_track_time_builder.AppendFormat("{0:D2}", miliseconds);
     }

@@ -233,11 +233,11 @@ public class CollectCtrl : OBROZOController {
 	}
 
 	private void CheckKeycode() {
-		string q = CarResourceManager.find_key_code(keycodeField.GetComponent<UIInput>().value.Trim());
+		string car_id = CarResourceManager.find_key_code(keycodeField.GetComponent<UIInput>().value.Trim());
 		float time = Time.realtimeSinceStartup - inputStartTime;
 		inputStartTime = Time.realtimeSinceStartup;
-		if (q != null) {
-			Reward(q, false, time, "text_code_entered");
+		if (car_id != null) {
+			Reward(car_id, false, time, "text_code_entered");
 		} else {
 			collectedCarFailureText.GetComponent<OBROZOText>().localizationToken = "QR_CODE_ERROR";
 			GoopManager.VehicleUnlockEvent evnt = new GoopManager.VehicleUnlockEvent();
@@ -258,10 +258,10 @@ public class CollectCtrl : OBROZOController {
 
 	private void onScannerMessage(string data) {
 		dataStr = data;
-		string q = CarResourceManager.find_qr_code(dataStr);
+		string car_id = CarResourceManager.find_qr_code(dataStr);
 		float time = Time.realtimeSinceStartup - inputStartTime;
-		if (q != null) {
-			Reward(q, true, time, "qr_scanned");
+		if (car_id != null) {
+			Reward(car_id, true, time, "qr_scanned");
 		} else {
 			collectedCarFailureText.GetComponent<OBROZOText>().localizationToken = "QR_CODE_ERROR";
 			GoopManager.VehicleUnlockEvent evnt = new GoopManager.VehicleUnlockEvent();

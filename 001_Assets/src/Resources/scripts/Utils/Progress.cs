@@ -191,13 +191,13 @@ public class Progress
 
             // Keep the base and upgrade attributes of whichever state has
             // the larger total attribute sum.
-            CarAttributes rhsLHS    = this.attribs;
-            CarAttributes rhsRHS    = rhs.attribs;
+            CarAttributes lhsAttribs = this.attribs;
+            CarAttributes rhsAttribs = rhs.attribs;
 
-            int rhsAttribs  = (rhsLHS.speed + rhsLHS.acceleration + rhsLHS.steering + rhsLHS.durability);
-            int rhsParm     = (rhsRHS.speed + rhsRHS.acceleration + rhsRHS.steering + rhsRHS.durability);
+            int lhsTotal    = (lhsAttribs.speed + lhsAttribs.acceleration + lhsAttribs.steering + lhsAttribs.durability);
+            int rhsTotal    = (rhsAttribs.speed + rhsAttribs.acceleration + rhsAttribs.steering + rhsAttribs.durability);
 
-            if (rhsParm > rhsAttribs)
+            if (rhsTotal > lhsTotal)
             {
                 attrib_base     = rhs.attrib_base;
                 attrib_upgrades = rhs.attrib_upgrades;

@@ -358,17 +358,17 @@ public class RewardsLogic
 		{
 			set_achievement("3_stars");
 			TrackResourceManager.Environment env = TrackResourceManager.properties(track_id).environment;
-			bool all_3_star_tracks = false;
+			bool has_track_under_3_stars = false;
 			foreach(string other_track_id in TrackResourceManager.track_ids(env))
 			{
 				Progress.TrackState tstate = Progress.track_state(other_track_id);
 				if(tstate.stats.max_stars < 3)
 				{
-					all_3_star_tracks = true;
+					has_track_under_3_stars = true;
 					break;
 				}
 			}
-			if(!all_3_star_tracks)
+			if(!has_track_under_3_stars)
 			{
 				string a = null;
 				switch(env)

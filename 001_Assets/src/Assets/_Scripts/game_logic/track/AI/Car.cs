@@ -814,8 +814,8 @@ public class Car : MonoBehaviour
                         break;
                 }
 
-                float push_nga = 10000.0f;
-                push_force = alongMotionComp * carMass * push_nga * Time.deltaTime;
+                float push_strength = 10000.0f;
+                push_force = alongMotionComp * carMass * push_strength * Time.deltaTime;
                 m_rigid_body.AddForce(push_force * push_dir);
             }
 
