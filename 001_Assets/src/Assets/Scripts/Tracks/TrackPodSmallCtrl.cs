@@ -30,7 +30,7 @@ public class TrackPodSmallCtrl : MonoBehaviour
 
 	void UpdateData ()
 	{
-		SpriteRenderer renderer = (SpriteRenderer)GetComponent<SpriteRenderer>();
+		SpriteRenderer renderer = GetComponent<SpriteRenderer>();
 
 		costOverlay.SetActive (!trackUnlocked);
 		descriptionOverlay.SetActive (trackUnlocked);

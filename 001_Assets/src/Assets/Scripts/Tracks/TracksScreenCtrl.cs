@@ -105,7 +105,7 @@ public class TracksScreenCtrl : MonoBehaviour
 		}
 		
 		//for single track pod in tutorial
-		if (((UnityEngine.Component)tutorialCtrl).gameObject.activeSelf)
+		if (tutorialCtrl.gameObject.activeSelf)
 		{
 			tutorialCtrl.TracksButtons(tracks[0]);
 		}

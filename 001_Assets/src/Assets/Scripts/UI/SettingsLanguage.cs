@@ -16,10 +16,9 @@ public class SettingsLanguage : MonoBehaviour
 		}
 		set
 		{
-			LanguageCode languageCode = value;
-			if (languageCode != m_lang)
+			if (value != m_lang)
 			{
-				if (languageCode == default(LanguageCode))
+				if (value == default(LanguageCode))
 				{
 					unselectedLabel.text = string.Empty;
 					selectedLabel.text = string.Empty;
@@ -27,7 +26,7 @@ public class SettingsLanguage : MonoBehaviour
 				}
 				else
 				{
-					string text = Language.Get(languageCode, "SETTINGS_LANGUAGE_NAME", languageCode.ToString());
+					string text = Language.Get(value, "SETTINGS_LANGUAGE_NAME", value.ToString());
 					unselectedLabel.text = text;
 					selectedLabel.text = text;
 					base.gameObject.SetActive(true);

@@ -447,8 +447,8 @@ public class Car : MonoBehaviour
 
         float speed_ratio = m_state.velocity.magnitude / carTopSpeed;
         float speed_index = speed_ratio * (m_carsMgr.turnDampBySpeed.Length - 1);
-        int idx0 = (int)Mathf.Min((int)speed_index, m_carsMgr.turnDampBySpeed.Length - 1);
-        int idx1 = (int)Mathf.Min(idx0 + 1, m_carsMgr.turnDampBySpeed.Length - 1);
+        int idx0 = Mathf.Min((int)speed_index, m_carsMgr.turnDampBySpeed.Length - 1);
+        int idx1 = Mathf.Min(idx0 + 1, m_carsMgr.turnDampBySpeed.Length - 1);
         float speed_scale = Mathf.Lerp(m_carsMgr.turnDampBySpeed[idx0], m_carsMgr.turnDampBySpeed[idx1], speed_index % 1.0f);
         carTurnSpeed *= speed_scale;
     }
